@@ -91,6 +91,10 @@ public static class CsvImporter
         IReadOnlyList<TransactionCategory> categories)
     {
         var parsed = new List<CsvImportRow>();
+        // An order not chosen is guessed from the file's dates, as SuggestOptions does.
+        if (options.DateOrder == DateOrder.Automatic && options.DateColumn is int dateIndex)
+            options = options with { DateOrder = GuessDateOrder(rows.Skip(options.HasHeader ? 1 : 0).Take(50)
+                .Select(row => At(row, dateIndex)).OfType<string>()) };
         // Line numbers are 1-based file lines, so with a header the first data row is line 2.
         for (var index = options.HasHeader ? 1 : 0; index < rows.Count; index++)
             parsed.Add(Interpret(rows[index], index + 1, options, categories));

@@ -10,5 +10,8 @@ public enum DateOrder
     YearMonthDay,
 
     /// <summary>06/15/26 — month first.</summary>
-    MonthDayYear
+    MonthDayYear,
+
+    /// <summary>Not chosen: the importer guesses the order from the file's dates.</summary>
+    Automatic
 }

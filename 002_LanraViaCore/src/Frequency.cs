@@ -9,6 +9,9 @@ public enum Frequency
     /// <summary>The same day of each month.</summary>
     Monthly,
 
+    /// <summary>The same day every three months.</summary>
+    Quarterly,
+
     /// <summary>The same date each year.</summary>
     Yearly
 }

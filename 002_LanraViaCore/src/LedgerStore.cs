@@ -26,13 +26,37 @@ public sealed class LedgerStore
 
     public static string DefaultFilePath => Path.Combine(DefaultRoot, "movimenti.json");
 
+    /// <summary>The fingerprint of the file as this store last read or wrote it; null when there was no file.</summary>
+    private string? seen;
+
     public Ledger Load()
     {
+        seen = Fingerprint();
         // A missing file gives an empty ledger, so the first run needs no setup.
         return File.Exists(FilePath) ? Decode(File.ReadAllBytes(FilePath)) : new Ledger(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
     }
 
-    public void Save(Ledger ledger) => FileUtil.WriteAtomic(FilePath, Encode(ledger));
+    public void Save(Ledger ledger)
+    {
+        FileUtil.WriteAtomic(FilePath, Encode(ledger));
+        seen = Fingerprint();
+    }
+
+    /// <summary>
+    /// Saves unless the file changed on disk since this store last read or wrote it: then it
+    /// returns false and leaves the file alone. After a save, the attachments that neither the
+    /// ledger nor <paramref name="unsaved"/> refer to are removed from <paramref name="reconcileWith"/>.
+    /// </summary>
+    public bool SaveUnlessChangedElsewhere(Ledger ledger, IReadOnlyList<Attachment> unsaved, AttachmentStore? reconcileWith, DateTime now)
+    {
+        if (Fingerprint() != seen) return false;
+        Save(ledger);
+        reconcileWith?.RemoveOrphans(ledger.Transactions.SelectMany(item => item.Attachments).Concat(unsaved), now);
+        return true;
+    }
+
+    private string? Fingerprint() =>
+        File.Exists(FilePath) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(FilePath))) : null;
 
     // ---- JSON ----
 
@@ -170,6 +194,7 @@ public sealed class LedgerStore
         var destination = Path.Combine(Path.GetDirectoryName(FilePath)!, $"movimenti-danneggiato-{stamp}.json");
         // The damaged file is moved, not copied, so the next Load finds no file and starts empty.
         File.Move(FilePath, destination);
+        seen = null;
         return destination;
     }
 }

@@ -266,7 +266,7 @@ public static class SampleData
             .Select(Rule).ToArray();
         var searches = new[]
         {
-            new SavedSearch(NextId(), "Ristoranti quest'anno", new TransactionFilter { Period = FilterPeriod.ThisYear, CategoryIds = ["ristoranti"] }),
+            new SavedSearch(NextId(), "Ristoranti quest'anno", new TransactionFilter { Period = FilterPeriod.ThisYear, CategoryIds = new HashSet<string> { "ristoranti" } }),
             new SavedSearch(NextId(), "Amazon", new TransactionFilter { Text = "amazon" }),
             new SavedSearch(NextId(), "Spese sopra " + incomeWarningThreshold + " €", new TransactionFilter { Kind = TransactionKind.Expense, MinAmount = incomeWarningThreshold }),
         };
@@ -278,7 +278,7 @@ public static class SampleData
             for (var month = 0; month < monthCount; month += 3)
             {
                 // Lent has about a 50% chance, Repaid about 25% and Borrowed about 25%.
-                var kind = Chance(0.5) ? SharedEntryKind.Lent : Chance(0.5) ? SharedEntryKind.Repaid : SharedEntryKind.Borrowed;
+                var kind = Chance(0.5) ? SharedEntryKind.PaymentMade : Chance(0.5) ? SharedEntryKind.PaymentReceived : SharedEntryKind.TheyPaidForMe;
                 var when = Cal.Midday(start.AddMonths(month).AddDays(rng.Next(0, 27)));
                 // This uses `continue` rather than `break`, so the Chance and Amount draws for
                 // later people still happen in the same order.

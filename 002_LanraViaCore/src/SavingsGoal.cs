@@ -41,15 +41,16 @@ public sealed record SavingsGoal
     /// When the target is reached at the pace saved so far (per month since the goal was made);
     /// null before anything has been saved.
     /// </summary>
-    public DateTime? ProjectedCompletion(DateTime now)
-    {
-        if (Remaining == 0) return Contributions.Count > 0 ? Contributions.Max(item => item.Date) : CreatedAt;
-        var months = Math.Max(1, Cal.MonthsBetween(CreatedAt, now));
-        var pace = Saved / months;
-        if (pace <= 0) return null;
-        var needed = (int)Math.Min(1200, Math.Ceiling(Remaining / pace));
-        return Cal.StartOfDay(now).AddMonths(needed);
-    }
+    public DateTime? ProjectedCompletion(DateTime now) => Remaining == 0
+        ? (Contributions.Count > 0 ? Contributions.Max(item => item.Date) : CreatedAt)
+        : CompletionAt(now, MonthlyPace(now));
+
+    /// <summary>What was put aside per month on average since the goal was made.</summary>
+    internal decimal MonthlyPace(DateTime now) => Saved / Math.Max(1, Cal.MonthsBetween(CreatedAt, now));
+
+    /// <summary>When the remaining sum is reached putting aside <paramref name="pace"/> a month; null when nothing is put aside.</summary>
+    internal DateTime? CompletionAt(DateTime now, decimal pace) =>
+        pace <= 0 ? null : Cal.StartOfDay(now).AddMonths((int)Math.Min(1200, Math.Ceiling(Remaining / pace)));
 
     public bool Equals(SavingsGoal? other) => other is not null && Id == other.Id && Name == other.Name
         && Symbol == other.Symbol && Target == other.Target && Deadline == other.Deadline

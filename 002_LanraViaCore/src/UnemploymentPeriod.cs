@@ -22,6 +22,9 @@ public sealed record UnemploymentPeriod
         return End is DateTime end ? day <= Cal.StartOfDay(end) : true;
     }
 
+    /// <summary>se il periodo comprende oggi</summary>
+    public bool IsCurrent => Contains(Cal.Now);
+
     /// <summary>se il periodo ha giorni in comune con l'intervallo, aperto alla fine</summary>
     public bool Overlaps(DateInterval interval)
     {

@@ -105,8 +105,10 @@ public sealed partial class Ledger
 
     // ---- work and salary ----
 
+    /// <summary>Saves the period; an empty id marks a new one, which gets an id of its own.</summary>
     public void SaveUnemploymentPeriod(UnemploymentPeriod period)
     {
+        if (period.Id == Guid.Empty) period = period with { Id = Guid.NewGuid() };
         if (period.End is { } end && Cal.StartOfDay(end) < Cal.StartOfDay(period.Start)) throw CoreException.Of(ErrorCode.EndBeforeStart);
         var others = unemploymentPeriods.Where(item => item.Id != period.Id).ToList();
         if (period.End is null && others.Any(item => item.End is null)) throw CoreException.Of(ErrorCode.AlreadyUnemployed);

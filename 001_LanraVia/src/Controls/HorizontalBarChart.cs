@@ -102,7 +102,7 @@ public sealed class HorizontalBarChart : ChartElement
         if (index == hovered) return;
         hovered = index;
         InvalidateVisual();
-        ShowTip(index.HasValue ? ChartElement.TipContent(Bars[index.Value].Label, (Bars[index.Value].Brush, Bars[index.Value].Display)) : null,
+        ShowTip(index.HasValue ? ChartElement.TipContent(Bars[index.Value].Label, [(Bars[index.Value].Brush, Bars[index.Value].Display)]) : null,
             new Point(plotLeft, index.GetValueOrDefault() * RowHeight + RowHeight + 4));
     }
 }

@@ -74,7 +74,7 @@ public class NoticeBanner : Border
         // column.
         actions.Content = Actions;
 
-        var dark = Theme.Current is AppTheme.DarkBlue or AppTheme.DarkGrey;
+        var dark = Theme.Current is AppTheme.SolarizedDark or AppTheme.Dark;
         // Background alpha depends on the theme. For example, 20 of 255 is about 8% opacity and 36
         // is about 14%. The border below uses 64 (about 25%) in dark themes and 51 (20%)
         // otherwise.

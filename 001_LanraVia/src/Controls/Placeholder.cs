@@ -58,6 +58,13 @@ public static partial class Placeholder
     {
         private readonly TextBox box;
 
+        public PromptAdorner(TextBox box) : base(box)
+        {
+            this.box = box;
+            // The prompt only draws; clicks go through to the box.
+            IsHitTestVisible = false;
+        }
+
         protected override void OnRender(DrawingContext context)
         {
             // The hint is drawn only while the box is visible and empty.

@@ -146,7 +146,7 @@ public class PlanTag : Border
 {
     public static readonly DependencyProperty EditionProperty =
         DependencyProperty.Register(nameof(Edition), typeof(Core.Edition), typeof(PlanTag), new(
-            Core.Edition.Standard,
+            Core.Edition.Pro,
             static (item, _) => ((PlanTag)item).Update()));
 
     private readonly TextBlock title = new() { FontSize = 11, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };

@@ -257,7 +257,7 @@ public static class UI
     // Pushes following row children to the far side.
     public static Border Spacer() => new Border().Fill();
 
-    public static T WithMargin<T>(this T element, double left, double top, double right, double bottom) where T : FrameworkElement
+    public static T WithMargin<T>(this T element, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement
     {
         element.Margin = new Thickness(left, top, right, bottom);
         return element;

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Reflection;
 using CommunityToolkit.Mvvm.ComponentModel;
 using LanraVia.Core;
@@ -258,7 +259,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     /// <summary>The ledger restricted to the account shown.</summary>
     public Ledger VisibleLedger => this.Memo("VisibleLedger", () => this.ledger.Filtered(this.AccountFilter));
 
-    public bool ShowsAccounts => this.Allows(PaidFeature.Accounts) && this.ledger.Accounts.Count > 1;
+    public bool ShowsAccounts => this.Allows(PaidFeature.MultipleAccounts) && this.ledger.Accounts.Count > 1;
 
     public Account? AccountOf(Transaction transaction) => this.ledger.FindAccount(transaction.AccountId);
 
@@ -291,8 +292,10 @@ public sealed partial class LedgerViewModel : ObservableObject
         }
         else
         {
-            next = new TransactionDraft(date, "giroconto", TransactionKind.Expense, accountId);
-            next.TransferToAccountId = this.ledger.Accounts.FirstOrDefault(account => account.Id != accountId)?.Id;
+            next = new TransactionDraft(date, "giroconto", TransactionKind.Expense, accountId)
+            {
+                TransferToAccountId = this.ledger.Accounts.FirstOrDefault(account => account.Id != accountId)?.Id,
+            };
         }
         this.Draft = next;
     }
@@ -315,7 +318,7 @@ public sealed partial class LedgerViewModel : ObservableObject
         {
             if (draft.IsNew)
             {
-                if (frequency is { } repeat && this.Allows(PaidFeature.Recurring))
+                if (frequency is { } repeat && this.Allows(PaidFeature.RecurringTransactions))
                 {
                     var rule = new RecurringRule
                     {
@@ -568,7 +571,7 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     public IReadOnlyList<BudgetStatus> ExceededBudgets =>
         this.Allows(PaidFeature.Budgets)
-            ? this.MonthBudgets.Where(item => item.Level == BudgetLevel.Exceeded).ToList()
+            ? this.MonthBudgets.Where(item => item.Level == BudgetLevel.Over).ToList()
             : new List<BudgetStatus>();
 
     public decimal MonthSpending(string categoryId) =>
@@ -650,7 +653,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     {
         // Skipped in the demo so made-up data never gets generated movements, and without the
         // licence.
-        if (!this.Allows(PaidFeature.Recurring) || this.IsDemo) return;
+        if (!this.Allows(PaidFeature.RecurringTransactions) || this.IsDemo) return;
         var updated = this.ledger.Clone();
         // Saves only when at least one movement was generated, so opening the app with nothing due
         // writes nothing.
@@ -688,7 +691,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     // ---- forecast ----
 
     public MonthForecast? Forecast =>
-        !this.Allows(PaidFeature.Forecast) || !this.IsCurrentMonth
+        !this.Allows(PaidFeature.Forecasts) || !this.IsCurrentMonth
             ? null
             : this.Memo("Forecast", () => this.VisibleLedger.Forecast(this.now(), 3), usesClock: true);
 
@@ -834,7 +837,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     /// <summary>Asks the window to save <paramref name="transactions"/> as a CSV file, or offers the paid feature.</summary>
     public void RequestExport(IEnumerable<Transaction> transactions, string name)
     {
-        if (!this.Allows(PaidFeature.Export)) { this.UpsellFeature = PaidFeature.Export; return; }
+        if (!this.Allows(PaidFeature.CsvExport)) { this.UpsellFeature = PaidFeature.CsvExport; return; }
         this.ExportRequest = new ExportRequest(CsvExport.Make(transactions, this.ledger.Categories, L.Culture), $"LanraVia {name}");
     }
 
@@ -1133,7 +1136,7 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     /// <summary>The alerts worth showing now.</summary>
     public IReadOnlyList<SmartAlert> Alerts =>
-        this.Allows(PaidFeature.Alerts) && !this.IsDemo
+        this.Allows(PaidFeature.SmartAlerts) && !this.IsDemo
             ? this.Memo("Alerts", () => this.ledger.Alerts(this.now(), this.alertSettings), usesClock: true)
             : new List<SmartAlert>();
 
@@ -1262,7 +1265,7 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     public void RequestExport(bool onlySelectedMonth)
     {
-        if (!this.Allows(PaidFeature.Export)) { this.UpsellFeature = PaidFeature.Export; return; }
+        if (!this.Allows(PaidFeature.CsvExport)) { this.UpsellFeature = PaidFeature.CsvExport; return; }
         var visible = onlySelectedMonth ? this.MonthTransactions : this.ledger.Transactions;
         var name = onlySelectedMonth
             ? $"LanraVia {this.SelectedMonth:yyyy-MM}"
@@ -1310,7 +1313,7 @@ public sealed partial class LedgerViewModel : ObservableObject
             // ledger.
             this.RemoveUnusedAttachments();
         }
-        catch (CoreException coreException) when (coreException.Code == ErrorCode.FileTooNew)
+        catch (CoreException coreException) when (coreException.Code == ErrorCode.NewerFormat)
         {
             // Saving would overwrite a file written by a newer version with less data than it
             // holds.

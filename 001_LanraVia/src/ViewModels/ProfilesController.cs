@@ -82,7 +82,7 @@ public sealed partial class ProfilesController : ObservableObject
             // A key that no longer verifies against this licence is skipped but stays saved, so it
             // counts again if the licence comes back.
             foreach (var key in addonKeys)
-                try { valid.Add(ProfileAddonKey.Verify(key, licence, devicePublicKey: null)); }
+                try { valid.Add(ProfileAddonKey.Verify(key, licence, publicKey: null)); }
                 catch (CoreException) { }
             return valid;
         }
@@ -92,7 +92,7 @@ public sealed partial class ProfilesController : ObservableObject
     public int AllowedProfiles => Model.License.AllowedProfiles(Addons);
 
     /// <summary>Adding a profile is a paid feature; a computer that is already at its limit cannot add another until an addon is installed.</summary>
-    public bool CanAddProfile => Model.Allows(PaidFeature.Profiles) && List.Profiles.Count < AllowedProfiles;
+    public bool CanAddProfile => Model.Allows(PaidFeature.ManagedProfiles) && List.Profiles.Count < AllowedProfiles;
 
     /// <summary>A profile this computer may open within the allowed number of profiles.</summary>
     public bool IsUsable(ManagedProfile profile) => List.IsUsable(profile.Id, AllowedProfiles);
@@ -162,14 +162,14 @@ public sealed partial class ProfilesController : ObservableObject
     private LedgerViewModel MakeModel(ManagedProfile? profile)
         => store is { } persistence
             ? new LedgerViewModel(persistence.LedgerStoreFor(profile?.Id), persistence.AttachmentStoreFor(profile?.Id), profile, settings)
-            : new LedgerViewModel(profile: profile, settings: settings);
+            : new LedgerViewModel(null, profile: profile, settings: settings);
 
     // MARK: - Managing profiles
 
     /// <summary>Add a profile and open it. Returns a message if the licence or the disk said no.</summary>
     public string? Add(ManagedProfile profile)
     {
-        if (!Model.Allows(PaidFeature.Profiles)) return PaidFeatures.DisplayName(PaidFeature.Profiles);
+        if (!Model.Allows(PaidFeature.ManagedProfiles)) return PaidFeatures.DisplayName(PaidFeature.ManagedProfiles);
 
         // Changes are made on a copy and only kept once the save succeeds, so a failed save leaves
         // List as it was.
@@ -241,12 +241,12 @@ public sealed partial class ProfilesController : ObservableObject
     /// </summary>
     public string? AddAddon(string text)
     {
-        // Addons are accepted only on a Pro licence that has its information loaded.
-        if (Model.License.Info is not { } licence || Model.License.Edition != Edition.Pro)
-            return CoreException.Describe(ErrorCode.ProfileAddonNeedsPro);
+        // Addons are accepted only on an Advanced licence that has its information loaded.
+        if (Model.License.Info is not { } licence || Model.License.Edition != Edition.Advanced)
+            return CoreException.Describe(ErrorCode.AddonNeedsAdvanced);
         try
         {
-            var addon = ProfileAddonKey.Verify(text, licence, devicePublicKey: null);
+            var addon = ProfileAddonKey.Verify(text, licence, publicKey: null);
             // The same addon given in another spelling is caught by its identifier, not by
             // comparing the text.
             if (Addons.Any(item => item.Id == addon.Id))
@@ -278,7 +278,7 @@ public sealed partial class ProfilesController : ObservableObject
     /// <summary>The identifier each installed key grants, or <c>null</c> once it no longer verifies.</summary>
     private static Guid? VerifiedId(string key)
     {
-        try { return ProfileAddonKey.Verify(key, licence: null, devicePublicKey: null).Id; }
+        try { return ProfileAddonKey.Verify(key, license: null, publicKey: null).Id; }
         catch (CoreException) { return null; }
     }
 }

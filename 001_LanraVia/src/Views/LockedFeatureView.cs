@@ -23,7 +23,7 @@ public sealed class LockedFeatureView : ContentControl
         var details = UI.VStack(6, new TextBlock { Text = L.F("Con il piano %@ hai anche:", Editions.DisplayName(edition)), FontWeight = FontWeights.Medium });
         foreach (var other in others) details.Children.Add(UI.Label("checkmark.circle.fill", PaidFeatures.DisplayName(other), 14, "SecondaryTextBrush"));
         // Avanzato also lists the whole Pro plan, so its card shows up to six lines.
-        if (edition == Edition.Avanzato) details.Children.Add(UI.Label("checkmark.circle.fill", L.T("Tutto il piano Pro"), 14, "SecondaryTextBrush"));
+        if (edition == Edition.Advanced) details.Children.Add(UI.Label("checkmark.circle.fill", L.T("Tutto il piano Pro"), 14, "SecondaryTextBrush"));
 
         var card = UI.Card(details, 16);
         card.Width = 360;

@@ -45,7 +45,7 @@ public sealed class ProfileEditorWindow : SheetWindow
         }
         // After switching kind, focus moves to the first field still visible: the first name for a
         // person, the surname for a family.
-        var picker = UI.Segmented(new[] { (ProfileKind.Person, L.T("Una persona")), (ProfileKind.Family, L.T("Un nucleo familiare")) }, kind, value =>
+        var picker = UI.Segmented(new[] { (ProfileKind.Person, L.T("Una persona")), (ProfileKind.Household, L.T("Un nucleo familiare")) }, kind, value =>
         {
             SetKind(value);
             (value == ProfileKind.Person ? (UIElement)firstName : lastName).Focus();
@@ -103,21 +103,21 @@ public sealed class ProfileEditorWindow : SheetWindow
     {
         // True when the plan already covers extra profiles, so only an additional license is
         // missing; otherwise the whole plan is missing.
-        bool canUpgrade = profiles.Model.Allows(PaidFeature.ProAdditionalProfiles);
+        bool canUpgrade = profiles.Model.Allows(PaidFeature.ManagedProfiles);
         var main = App.Current.MainWindowIfOpen;
         var call = UI.HStack(10,
             UI.Primary(canUpgrade ? L.T("Inserisci una licenza aggiuntiva") : L.T("Inserisci una licenza"), () =>
             {
                 // The sheet closes before settings open, so it does not stay over them.
                 Close();
-                main?.OpenSettings(canUpgrade ? SettingsTab.MoreProfiles : SettingsTab.License);
+                main?.OpenSettings(canUpgrade ? SettingsTab.Profiles : SettingsTab.License);
             }),
             UI.Button(L.T("Chiedi informazioni"), () => Dialogs.OpenUrl(InfoMail), "DialogButton"));
         call.HorizontalAlignment = HorizontalAlignment.Center;
 
         return UI.VStack(16,
             new IconBadge { Symbol = "person.2.badge.plus", Tint = Tints.Purple, Size = 52, HorizontalAlignment = HorizontalAlignment.Center },
-            new TextBlock { Text = canUpgrade ? L.T("Serve una licenza aggiuntiva") : PaidFeatures.DisplayName(PaidFeature.ProAdditionalProfiles),
+            new TextBlock { Text = canUpgrade ? L.T("Serve una licenza aggiuntiva") : PaidFeatures.DisplayName(PaidFeature.ManagedProfiles),
                             Style = UI.Style("SubtitleText"), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.None },
             new TextBlock { Text = canUpgrade
                 ? L.F("Hai raggiunto le gestioni consentite: %lld di %lld. Il piano Avanzato ne include una oltre alle tue finanze; per gestire un'altra persona o un altro nucleo familiare serve una licenza aggiuntiva.",

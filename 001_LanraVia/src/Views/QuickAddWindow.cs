@@ -140,7 +140,7 @@ public sealed class QuickAddWindow : Window
     {
         // A new picker is built each time, so the previous category choice is lost when the kind
         // or profile changes.
-        categories = UI.CategoryPicker(Model.Ledger.CategoriesFor(kind));
+        categories = UI.CategoryPicker(Model.Ledger.CategoriesFor(kind), null);
         categories.HorizontalAlignment = HorizontalAlignment.Stretch;
         categories.HorizontalContentAlignment = HorizontalAlignment.Left;
         UI.AutomationName(categories, L.T("Categoria"));
@@ -168,7 +168,7 @@ public sealed class QuickAddWindow : Window
     void Add()
     {
         // A null result means success; any other value is the error to display.
-        var message = Model.QuickAdd(kind, amount.Text, UI.Selected(categories) ?? "", note.Text);
+        var message = Model.QuickAdd(kind, amount.Text, UI.Selected<string>(categories) ?? "", note.Text);
         this.message.Children.Clear();
         var tint = message == null ? "IncomeBrush" : "ExpenseBrush";
         this.message.Children.Add(UI.Icon(message == null ? "checkmark.circle.fill" : "xmark.octagon", 12, tint));

@@ -247,11 +247,11 @@ public sealed class SettingsWindow : Window
             item.Content = NavRow(navTab);
         pageTitle.Text = PageTitle(tab);
 
-        if (tab == SettingsTab.Profiles && !model.Allows(PaidFeature.ProfilesManagement))
+        if (tab == SettingsTab.Profiles && !model.Allows(PaidFeature.ManagedProfiles))
         {
             scroller.Content = null;    // toglie anche l'ordine di tasto sui campi non visibili
-            page.Content = new LockedFeatureView(PaidFeature.ProfilesManagement,
-                                                 onShowLicense: () => nav.SelectedItem = items[SettingsTab.License]);
+            page.Content = new LockedFeatureView(PaidFeature.ManagedProfiles,
+                                                 openLicense: () => nav.SelectedItem = items[SettingsTab.License]);
         }
         else
         {
@@ -287,7 +287,7 @@ public sealed class SettingsWindow : Window
             SettingsTab.Backup => ("externaldrive.badge.timemachine", Tints.Teal, false),
             SettingsTab.Appearance => ("paintpalette", Tints.Pink, false),
             SettingsTab.License => ("key", Tints.Orange, false),
-            SettingsTab.Profiles => ("person.2", Tints.Purple, !model.Allows(PaidFeature.ProfilesManagement)),
+            SettingsTab.Profiles => ("person.2", Tints.Purple, !model.Allows(PaidFeature.ManagedProfiles)),
             _ => ("gearshape", Tints.Gray, false),
         };
         Grid row = new();
@@ -308,7 +308,7 @@ public sealed class SettingsWindow : Window
         row.Children.Add(label);
         if (locked)
         {
-            PlanTag tag = new() { Edition = PaidFeatures.RequiredEdition(PaidFeature.ProfilesManagement) };
+            PlanTag tag = new() { Edition = PaidFeatures.RequiredEdition(PaidFeature.ManagedProfiles) };
             Grid.SetColumn(tag, 2);
             row.Children.Add(tag);
         }
@@ -430,7 +430,7 @@ public sealed class SettingsWindow : Window
         labels.VerticalAlignment = VerticalAlignment.Center;
         if (symbol is null)
             return new AdaptiveRow(labels, control, 0);
-        var icon = UI.Icon(symbol, 18, null);
+        var icon = UI.Icon(symbol, 18, (string?)null);
         icon.Width = 20;
         icon.TextAlignment = TextAlignment.Center;
         icon.VerticalAlignment = VerticalAlignment.Center;
@@ -672,7 +672,7 @@ public sealed class SettingsWindow : Window
     // Un'anteprima di finestra col nome del tema sotto; se scelta, un segno di spunta accanto al nome.
     private static ToggleButton ThemeSwatch(AppTheme theme, bool isSelected)
     {
-        UIElement preview = theme == AppTheme.Automatic
+        UIElement preview = theme == AppTheme.System
             ? new UniformGrid
             {
                 Columns = 2,
@@ -717,7 +717,7 @@ public sealed class SettingsWindow : Window
     {
         var colors = Theme.Swatch(theme);
         var sea = new SolidColorBrush(colors.Text);
-        var page = new Border { Background = new SolidColorBrush(colors.Page), CornerRadius = new CornerRadius(4), Margin = new Thickness(10), Padding = new Thickness(8) };
+        var page = new Border { Background = new SolidColorBrush(colors.Card), CornerRadius = new CornerRadius(4), Margin = new Thickness(10), Padding = new Thickness(8) };
         page.Child = UI.VStack(5,
             new Border { Width = 34, Height = 4, CornerRadius = new CornerRadius(2), Background = sea, HorizontalAlignment = HorizontalAlignment.Left },
             new Border { Width = 22, Height = 4, CornerRadius = new CornerRadius(2), Background = sea, Opacity = 0.45, HorizontalAlignment = HorizontalAlignment.Left },
@@ -853,7 +853,7 @@ public sealed class SettingsWindow : Window
             Row(null, L.T("Intestata a"), null, Value(info.Holder)),
             info.Email is { } email ? Row(null, L.T("Email"), null, Value(email)) : null,
             Row(null, L.T("Scadenza"), null, Value(info.ExpiryDay ?? L.T("Nessuna"))),
-            Row(null, L.T("Postazioni"), L.T("I computer su cui la licenza può essere attiva nello stesso momento."), UI.Amount(info.Seats.ToString(L.Culture), "SecondaryTextBrush", 14, wrap: false))));
+            Row(null, L.T("Postazioni"), L.T("I computer su cui la licenza può essere attiva nello stesso momento."), UI.Amount(info.Seats.ToString(L.Culture), "SecondaryTextBrush", 14))));
     }
 
     private VStack ThisComputerGroup(FrameworkElement? action)
@@ -1051,12 +1051,12 @@ public sealed class SettingsWindow : Window
 
         List<UIElement> extras = [];
         // La parte compresa nel piano, mostrata allo stesso modo delle licenze aggiuntive, così si vede la somma e a che cosa corrisponde.
-        extras.Add(Row(null, L.T("Inclusa nel piano Avanzato"), null, UI.Amount("1", null, 14, wrap: false)));
+        extras.Add(Row(null, L.T("Inclusa nel piano Avanzato"), null, UI.Amount("1", null, 14)));
         foreach (var addon in profiles.Addons)
         {
             extras.Add(Row(null, L.F("Licenza aggiuntiva del %@", Fmt.DateAbbreviated(addon.IssuedAt)), null,
                 UI.HStack(8,
-                    UI.Amount($"+{addon.Profiles}", null, 14, wrap: false),
+                    UI.Amount($"+{addon.Profiles}", null, 14),
                     UI.IconButton("minus.circle", L.T("Togli questa licenza aggiuntiva da questo computer"), () => profiles.RemoveAddon(addon.Id), 13, "ExpenseBrush"))));
         }
         var field = UI.FocusKey(UI.Field(addonText, "STG1-…"), "addon");
@@ -1090,7 +1090,7 @@ public sealed class SettingsWindow : Window
             Group(null,
                 Setting("person.2", L.T("In uso"),
                     L.T("Il piano Avanzato include una gestione oltre alle tue finanze. Ogni licenza aggiuntiva ne aggiunge altre."),
-                    UI.Amount(L.F("%lld di %lld", profiles.List.Profiles.Count, profiles.AllowedProfiles), null, 18, wrap: false)),
+                    UI.Amount(L.F("%lld di %lld", profiles.List.Profiles.Count, profiles.AllowedProfiles), null, 18)),
                 ListCard(list.ToArray()),
                 profileError is { } problem ? Outcome(problem, true) : null),
             Group(L.T("Licenze aggiuntive"), ListCard(extras.ToArray()),

@@ -15,7 +15,7 @@ public sealed class AccountsScreen(LedgerViewModel model, MainWindow main) : Scr
     protected override UIElement Build()
     {
         // Passing a null account opens the editor in create mode.
-        var addButton = Tip(Parts.AddButton(L.T("Nuovo conto"), () => new AccountEditorWindow(Model, null).ShowOver(Main)), L.T("Nuovo conto o carta"));
+        var addButton = UI.Tip(Parts.AddButton(L.T("Nuovo conto"), () => new AccountEditorWindow(Model, null).ShowOver(Main)), L.T("Nuovo conto o carta"));
         var balances = Model.AccountBalances;
         var rows = Ledger.Accounts.Select(account =>
         {
@@ -26,7 +26,7 @@ public sealed class AccountsScreen(LedgerViewModel model, MainWindow main) : Scr
             // transactions to it. The tooltip is forced on while disabled so the reason is still
             // shown.
             if (account.IsMain) { delete.IsEnabled = false; delete.ToolTip = L.T("Il conto principale non si può eliminare."); ToolTipService.SetShowOnDisabled(delete, true); }
-            return (UIElement)HStack(12, new IconBadge { Symbol = account.Symbol, Tint = Tints.Green, Size = 24 }, Fill(name),
+            return (UIElement)HStack(12, new IconBadge { Symbol = account.Symbol, Tint = Tints.Green, Size = 24 }, UI.Fill(name),
                 Secondary(L.F("%lld movimenti", Ledger.TransactionCountInAccount(account.Id)), 12),
                 Balance(balances.GetValueOrDefault(account.Id)),
                 HStack(4, Parts.IconAction("pencil", L.T("Modifica"), () => new AccountEditorWindow(Model, account).ShowOver(Main)), delete));
@@ -34,7 +34,7 @@ public sealed class AccountsScreen(LedgerViewModel model, MainWindow main) : Scr
         // Accounts missing from the balance map count as zero, both here and in each row.
         var total = Ledger.Accounts.Sum(account => balances.GetValueOrDefault(account.Id));
         rows.Add(HStack(12,
-            Fill(Text(L.T("Totale"), bold: true)),
+            UI.Fill(Text(L.T("Totale"), bold: true)),
             Balance(total, bold: true),
             new Border { Width = 68 })); // as wide as the rows' buttons, so the money columns line up with the ones above
         return Parts.Page(Parts.Block(Parts.SectionHeader(L.T("Saldo attuale"), null, addButton),
@@ -92,7 +92,7 @@ public sealed class AccountEditorWindow : SheetWindow
         var fields = Parts.Section(null, L.T("Il saldo del conto prima del primo movimento registrato qui. Per una carta di " +
             "credito con un debito, scrivilo con il meno."),
             FormRow(L.T("Nome"), name, 160), FormRow(L.T("Saldo iniziale (€)"), opening, 160),
-            model.Allows(PaidFeature.Alerts) ? FormRow(L.T("Avvisami se il saldo scende sotto (€)"), threshold, 160) : null,
+            model.Allows(PaidFeature.SmartAlerts) ? FormRow(L.T("Avvisami se il saldo scende sotto (€)"), threshold, 160) : null,
             error);
         var body = VStack(20, fields, Parts.Block(Parts.SectionHeader(L.T("Simbolo")),
             Card(Parts.SymbolGrid(Account.SymbolChoices, symbol, choice => symbol = choice, columns: 9), 16)));

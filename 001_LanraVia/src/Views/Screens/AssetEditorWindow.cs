@@ -36,7 +36,7 @@ public sealed class AssetEditorWindow : SheetWindow
         var name = UI.Field(asset?.Name ?? "", L.T("Per esempio Auto"));
         UI.AutomationName(name, L.T("Nome"));
 
-        var value = UI.Field("", "15.000", trailing: true);
+        var value = UI.Field("", "15.000", alignRight: true);
         UI.AutomationName(value, L.T("Valore di oggi (€)"));
 
         var error = Parts.ErrorLine();

@@ -37,8 +37,8 @@ public sealed class BudgetScreen(LedgerViewModel model, MainWindow main) : Scrol
     {
         decimal budget = statuses.Sum(status => status.Budget);
         decimal spent = statuses.Sum(status => status.Spent);
-        // Only the Critical level counts as exceeded; Warning rows stay out of the count.
-        int exceeded = statuses.Count(status => status.Level == BudgetLevel.Critical);
+        // Only the Over level counts as exceeded; Warning rows stay out of the count.
+        int exceeded = statuses.Count(status => status.Level == BudgetLevel.Over);
         // An empty status list still yields zero totals, so the caption explains why the tile
         // reads zero.
         TextBlock? subtitle = statuses.Count == 0 ? UI.Caption(L.T("Nessun budget impostato")) : null;
@@ -87,13 +87,13 @@ public sealed class BudgetScreen(LedgerViewModel model, MainWindow main) : Scrol
         (Color color, string symbol) = status.Level switch
         {
             BudgetLevel.Warning => (Warning, "exclamationmark.circle.fill"),
-            BudgetLevel.Critical => (Critical, "exclamationmark.triangle.fill"),
+            BudgetLevel.Over => (Critical, "exclamationmark.triangle.fill"),
             _ => (Good, "checkmark.circle.fill"),
         };
         string budget = Fmt.Currency(status.Budget);
         // Remaining is negative once over budget, so it is negated to show the overrun as a
         // positive amount: a budget of 100 with 130 spent shows "Superato di 30".
-        string line = status.Level == BudgetLevel.Critical
+        string line = status.Level == BudgetLevel.Over
             ? L.F("Superato di %@ · budget %@", Fmt.Currency(-status.Remaining), budget)
             : L.F("%@ del budget di %@ · restano %@", Fmt.Percent(status.Fraction, false), budget, Fmt.Currency(status.Remaining));
         var info = UI.HStack(6, UI.WithMargin(UI.Icon(symbol, 12, new SolidColorBrush(color)), 0, 1, 0, 0), UI.Fill(UI.Caption(line)));

@@ -33,7 +33,7 @@ public sealed class CategoryEditorWindow : SheetWindow
         Title = (existing is null ? L.T("Nuova categoria") : existing.Name) + " – LanraVia";
         Width = 480;
         name = UI.OnEnter(UI.Field(existing?.Name ?? "", L.T("Nome")), Save);
-        VStack form = Parts.Section(rows: [
+        VStack form = Parts.Section(null, null, rows: [
             UI.FormRow(L.T("Nome"), name),
             existing is null ? UI.FormRow(L.T("Tipo"), UI.Segmented([(TransactionKind.Expense, L.T("Uscita")), (TransactionKind.Income, L.T("Entrata"))], kind, value => kind = value)) : null,
             error]);

@@ -323,7 +323,7 @@ public sealed class ChartsScreen : ScrollingScreen {
     /// One tooltip line: a colored dash (transparent when there is no color), the tabular amount, then the label.
     internal static HStack SwatchLine(Brush? key, string label, decimal value) {
         // Tabular digits keep amounts on consecutive tooltip lines the same width.
-        var amount = UI.Amount(Fmt.Currency(value), size: 14, tabular: true);
+        var amount = UI.Amount(Fmt.Currency(value), size: 14);
         return UI.HStack(6, new Border {
                     Width = 10, Height = 2, CornerRadius = new CornerRadius(1), Background = key ?? Brushes.Transparent
                 }, amount, UI.Caption(label));

@@ -48,24 +48,24 @@ public sealed class GoalsScreen(LedgerViewModel model, MainWindow main) : Scroll
         // Any status not listed here, Overdue included, falls to the critical triangle.
         var (symbol, tint) = status switch
         {
-            GoalStatus.Reached => ("checkmark.seal.fill", Good),
+            GoalStatus.Completed => ("checkmark.seal.fill", Good),
             GoalStatus.OnTrack => ("checkmark.circle.fill", Good),
-            GoalStatus.Accumulating => ("clock", accent),
+            GoalStatus.NoDeadline => ("clock", accent),
             GoalStatus.Behind => ("exclamationmark.circle.fill", Warning),
             _ => ("exclamationmark.triangle.fill", Critical),
         };
         // The bar turns to the good colour only once the goal is reached; OnTrack keeps the accent
         // even though its icon is green.
-        var colour = status == GoalStatus.Reached ? Good : accent;
+        var colour = status == GoalStatus.Completed ? Good : accent;
         var open = expanded.Contains(goal.Id);
 
         var heading = new TextBlock { Text = goal.Name, Style = UI.Style("BodyStrongText"), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center };
         var topRow = HStack(12, new Controls.IconBadge { Symbol = goal.Symbol, Tint = Tints.Pink, Size = 28 },
-            Fill(heading), Amount(L.F("%@ su %@", Fmt.Currency(goal.Saved), Fmt.Currency(goal.Target)), null, 18, true),
+            UI.Fill(heading), Amount(L.F("%@ su %@", Fmt.Currency(goal.Saved), Fmt.Currency(goal.Target)), null, 18, true),
             Parts.RowActions(() => Edit(goal), () => Model.DeleteGoal(goal.Id)));
 
-        var statusLine = HStack(8, WithMargin(Icon(symbol, 14, new SolidColorBrush(tint)), top: 2),
-            Fill(Secondary(StatusText(goal, status), 14)));
+        var statusLine = HStack(8, UI.WithMargin(Icon(symbol, 14, new SolidColorBrush(tint)), top: 2),
+            UI.Fill(Secondary(StatusText(goal, status), 14)));
         statusLine.AlignTop = true;
 
         var actions = HStack(8, Button(L.T("Versa o ritira…"), () => new ContributionWindow(Model, goal).ShowOver(Main)),
@@ -79,7 +79,7 @@ public sealed class GoalsScreen(LedgerViewModel model, MainWindow main) : Scroll
                 Refresh();
             }) : null);
 
-        var stack = VStack(12, topRow, Progress(goal.Fraction, new SolidColorBrush(colour), 6, height: 6), statusLine, actions);
+        var stack = VStack(12, topRow, Progress(goal.Fraction, new SolidColorBrush(colour), height: 6), statusLine, actions);
         if (open) stack.Children.Add(History(goal));
         return UI.Card(stack, 16);
     }
@@ -93,7 +93,7 @@ public sealed class GoalsScreen(LedgerViewModel model, MainWindow main) : Scroll
         var deadline = goal.Deadline is { } due ? Fmt.DateLong(due) : "";
         return status switch
         {
-            GoalStatus.Reached => L.T("Obiettivo raggiunto!"),
+            GoalStatus.Completed => L.T("Obiettivo raggiunto!"),
             GoalStatus.OnTrack => L.F("In linea: metti da parte %@ al mese fino al %@.", needed, deadline),
             GoalStatus.Behind => L.F("Al ritmo attuale non arrivi in tempo: servono %@ al mese fino al %@.", needed, deadline),
             GoalStatus.Overdue => L.F("La scadenza del %@ è passata: mancano %@.", deadline, Fmt.Currency(goal.Remaining)),
@@ -109,12 +109,12 @@ public sealed class GoalsScreen(LedgerViewModel model, MainWindow main) : Scroll
         // ascending order.
         IEnumerable<UIElement> rows = goal.Contributions.Reverse().Select(contribution =>
             (UIElement)HStack(12,
-                WithWidth(Amount(Fmt.DateAbbreviated(contribution.Date), null, 14), 100),
-                Fill(Secondary(contribution.Note, 14)),
+                UI.WithWidth(Amount(Fmt.DateAbbreviated(contribution.Date), null, 14), 100),
+                UI.Fill(Secondary(contribution.Note, 14)),
                 Amount(Fmt.CurrencySigned(contribution.Amount, true), contribution.Amount < 0 ? "ExpenseBrush" : "IncomeBrush", 14),
                 Parts.IconAction("trash", L.T("Elimina il versamento"), () => Model.DeleteContribution(contribution.Id, goal.Id))));
 
-        return VStack(4, [WithMargin(Divider(), bottom: 4), .. rows]);
+        return VStack(4, [UI.WithMargin(Divider(), bottom: 4), .. rows]);
     }
 }
 
@@ -130,7 +130,7 @@ public sealed class ContributionWindow : SheetWindow
         // date picker update what Click reads.
         var isWithdrawal = false;
         var date = DateTime.Today;
-        var amount = FocusKey(Field("", L.T("0,00"), null, true), "amount");
+        var amount = UI.FocusKey(Field("", L.T("0,00"), null, true), "amount");
         var note = Field("", L.T("Facoltativa"), null, false);
         var error = Parts.ErrorLine();
         // The click handler is attached below, once isWithdrawal and the fields it reads exist.
@@ -172,4 +172,51 @@ public sealed class GoalEditorWindow : SheetWindow
         ["star", "airplane", "car", "house", "gift", "graduationcap", "laptopcomputer",
         "bicycle", "heart", "umbrella", "pawprint", "camera", "gamecontroller", "sparkles",
         "banknote", "leaf", "target", "tag"];
+
+    public GoalEditorWindow(LedgerViewModel model, SavingsGoal? goal)
+    {
+        Width = 480;
+        Title = (goal?.Name ?? L.T("Nuovo obiettivo")) + " – LanraVia";
+
+        // The symbol and the deadline are captured by the callbacks below and read when saving.
+        var symbol = goal?.Symbol ?? Symbols[0];
+        var deadline = goal?.Deadline ?? Cal.Midday(model.Now.AddYears(1));
+        var hasDeadline = goal is null || goal.Deadline is not null;
+
+        var name = Field(goal?.Name ?? "", L.T("Per esempio Vacanza"));
+        AutomationName(name, L.T("Nome"));
+        var target = Field(goal is null ? "" : Fmt.Editable(goal.Target, 0, 2), L.T("0,00"), null, true);
+        AutomationName(target, L.T("Cifra da raggiungere (€)"));
+        var date = FormRow(L.T("Scadenza"), Date(deadline, value => deadline = Cal.Midday(value)), 160).Hidden(!hasDeadline);
+        var error = Parts.ErrorLine();
+
+        var section = Parts.Section(null, null,
+            FormRow(L.T("Nome"), name, 160),
+            FormRow(L.T("Cifra da raggiungere (€)"), target, 160),
+            Toggle(L.T("Entro una data"), hasDeadline, value => date.Hidden(!(hasDeadline = value))),
+            date,
+            error);
+
+        var body = VStack(20, section,
+            Parts.Block(Parts.SectionHeader(L.T("Simbolo"), null),
+                Card(Parts.SymbolGrid(Symbols, symbol, choice => symbol = choice))));
+
+        SetBody(body, Button(L.T("Annulla"), Close), Primary(goal is null ? L.T("Crea") : L.T("Salva"), () =>
+        {
+            if (AmountParser.Parse(target.Text) is not { } amount)
+            {
+                Parts.ShowError(error, L.T("Scrivi un importo maggiore di zero, per esempio 12,50."));
+                return;
+            }
+            // Editing keeps the id, the creation date and the payments made so far.
+            var saved = (goal ?? new SavingsGoal { CreatedAt = Cal.Midday(model.Now) }) with
+            {
+                Name = name.Text, Symbol = symbol, Target = amount, Deadline = hasDeadline ? deadline : null,
+            };
+            if (model.SaveGoal(saved) is { } failure) Parts.ShowError(error, failure);
+            else Close();
+        }));
+
+        Loaded += (_, _) => name.Focus();
+    }
 }

@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using CommunityToolkit.Mvvm.Input;
 using LanraVia.Controls;
 using LanraVia.Core;
+using LanraVia.Infrastructure;
 using LanraVia.ViewModels;
 
 namespace LanraVia.Views.Screens;
@@ -18,7 +18,7 @@ public sealed class LoanEditorWindow : SheetWindow
 
     public LoanEditorWindow(LedgerViewModel model, Loan? existing)
     {
-        Title = Str.Account.LoanEdit;
+        Title = L.T("Prestito o mutuo");
 
         // A new loan gets its id now so the draft, the save and the recurring-rule lookup all use
         // the same one.
@@ -35,18 +35,20 @@ public sealed class LoanEditorWindow : SheetWindow
         // The term starts at 240 months for a new loan and is never below 1, the same floor the
         // adjust buttons keep.
         int months = Math.Max(existing?.Months ?? 240, 1);
-        var duration = new TextBlock { Foreground = Theme.Muted };
+        var duration = new TextBlock { Foreground = Theme.Brush("SecondaryTextBrush"), VerticalAlignment = VerticalAlignment.Center };
         var firstPayment = existing?.FirstPayment ?? DateTime.Today.AddMonths(1);
         var preview = new VStack { Spacing = 4, Visibility = Visibility.Collapsed };
         var installment = new TextBlock();
         var interest = new TextBlock();
+        preview.Children.Add(UI.FormRow(L.T("Rata"), installment, LabelWidth));
+        preview.Children.Add(UI.FormRow(L.T("Interessi totali"), interest, LabelWidth));
 
         // A new loan defaults to the first ledger account; this throws if the ledger has no
         // accounts.
         string accountId = existing?.AccountId ?? model.Ledger.Accounts[0].Id.ToString();
-        string? categoryId = existing?.CategoryId;
+        string categoryId = existing?.CategoryId ?? new Loan().CategoryId;
         bool createRecurring = false;
-        var options = new VStack { Spacing = Theme.Tokens.Spacing.S, Visibility = Visibility.Collapsed };
+        var options = new VStack { Spacing = 8, Visibility = Visibility.Collapsed };
         var error = new TextBlock();
 
         // Builds a loan from the current inputs, or null when the principal is not positive or the
@@ -102,25 +104,20 @@ public sealed class LoanEditorWindow : SheetWindow
         principal.TextChanged += (_, _) => refresh();
         rate.TextChanged += (_, _) => refresh();
 
-        var maturityPicker = new MaterialDatePicker
-        {
-            Value = firstPayment,
-            Width = LabelWidth,
-        };
         // The closure captures firstPayment, so the draft reads the picked date on its next call.
-        maturityPicker.DateChanged += (_, date) =>
+        var maturityPicker = UI.WithWidth(UI.Date(firstPayment, date =>
         {
             firstPayment = date;
             refresh();
-        };
+        }), LabelWidth);
 
-        var categoryCombo = Parts.CategoryCombo(model, TransactionType.Expense,
-            existing?.CategoryId, LabelWidth - 40,
-            value => categoryId = value);
-        var accountCombo = Parts.AccountCombo(model, existing?.AccountId, LabelWidth - 40,
-            value => accountId = value);
+        var categoryCombo = UI.WithWidth(UI.CategoryPicker(model.Ledger.CategoriesFor(TransactionKind.Expense),
+            categoryId,
+            value => categoryId = value), LabelWidth - 40);
+        var accountCombo = UI.WithWidth(UI.AccountPicker(model.Ledger.Accounts, existing?.AccountId,
+            value => accountId = value), LabelWidth - 40);
 
-        var recurringToggle = new CheckBox { IsChecked = false };
+        var recurringToggle = new CheckBox { IsChecked = false, Content = L.T("Registra la rata come movimento ricorrente") };
         recurringToggle.Checked += (_, _) =>
         {
             createRecurring = true;
@@ -141,60 +138,46 @@ public sealed class LoanEditorWindow : SheetWindow
             Margin = new Thickness(20),
             Children =
             {
-                new TextBlock { Text = Str.Account.LoanEdit, Style = (Style)System.Windows.Application.Current.FindResource("L.Title") },
+                new TextBlock { Text = L.T("Prestito o mutuo"), Style = UI.Style("TitleText") },
                 new TextBlock
                 {
                     Text = L.T("Tasso annuo % (TAN). Il tasso annuo effettivo (TAEG) include spese."),
-                    Foreground = Theme.Muted,
+                    Foreground = Theme.Brush("SecondaryTextBrush"),
                     TextWrapping = TextWrapping.Wrap,
-                    FontSize = Theme.Tokens.FontSize.Caption,
-                    Margin = new Thickness(0, 0, 0, Theme.Tokens.Spacing.M),
+                    FontSize = 12,
+                    Margin = new Thickness(0, 0, 0, 12),
                 },
-                LoanRow(LabelWidth, Str.Misc.Name, name),
-                LoanRow(LabelWidth, Str.Thing.StartDate, new TextBlock { Text = L.T("Inizio ammortamento") }),
+                LoanRow(LabelWidth, L.T("Nome"), name),
+                LoanRow(LabelWidth, L.T("Data di inizio"), new TextBlock { Text = L.T("Inizio ammortamento") }),
                 new DockPanel { LastChildFill = false, Children =
                 {
                     new TextBlock { Width = LabelWidth, Text = L.T("Inizio ammortamento") },
                     maturityPicker,
                 } },
-                LoanRow(LabelWidth, Str.Account.LoanPrincipal, principal),
-                LoanRow(LabelWidth, Str.Account.LoanRate, rate),
+                LoanRow(LabelWidth, L.T("Capitale (€)"), principal),
+                LoanRow(LabelWidth, L.T("Tasso annuo (%)"), rate),
                 new DockPanel { LastChildFill = false, Children =
                 {
-                    new TextBlock { Width = LabelWidth, Text = Str.Account.LoanDuration },
+                    new TextBlock { Width = LabelWidth, Text = L.T("Durata") },
                     new StackPanel { Orientation = Orientation.Horizontal, Children =
                     {
-                        new Button { Content = Str.Misc.MinusSymbol, Padding = new Thickness(12, 4, 12, 4), BorderBrush = Theme.Line,
-                            Background = System.Windows.Media.Brushes.Transparent, Foreground = System.Windows.Media.Brushes.White,
-                            Margin = new Thickness(0, 0, 2, 0), Cursor = System.Windows.Input.Cursors.Hand, Command = new RelayCommand(() => adjust(-12)) },
-                        new Button { Content = "−", Padding = new Thickness(12, 4, 12, 4), BorderBrush = Theme.Line,
-                            Background = System.Windows.Media.Brushes.Transparent, Foreground = System.Windows.Media.Brushes.White,
-                            Margin = new Thickness(0, 0, 2, 0), Cursor = System.Windows.Input.Cursors.Hand, Command = new RelayCommand(() => adjust(-1)) },
+                        UI.WithMargin(UI.Button("−12", () => adjust(-12)), right: 2),
+                        UI.WithMargin(UI.Button("−", () => adjust(-1)), right: 2),
                         duration,
-                        new Button { Content = "+", Padding = new Thickness(12, 4, 12, 4), BorderBrush = Theme.Line,
-                            Background = System.Windows.Media.Brushes.Transparent, Foreground = System.Windows.Media.Brushes.White,
-                            Margin = new Thickness(2, 0, 0, 0), Cursor = System.Windows.Input.Cursors.Hand, Command = new RelayCommand(() => adjust(1)) },
-                        new Button { Content = Str.Misc.PlusSymbol, Padding = new Thickness(12, 4, 12, 4), BorderBrush = Theme.Line,
-                            Background = System.Windows.Media.Brushes.Transparent, Foreground = System.Windows.Media.Brushes.White,
-                            Margin = new Thickness(2, 0, 0, 0), Cursor = System.Windows.Input.Cursors.Hand, Command = new RelayCommand(() => adjust(12)) },
+                        UI.WithMargin(UI.Button("+", () => adjust(1)), left: 2),
+                        UI.WithMargin(UI.Button("+12", () => adjust(12)), left: 2),
                     } },
                 } },
-                LoanRow(LabelWidth, Str.Misc.Category, categoryCombo),
-                LoanRow(LabelWidth, Str.Misc.Account, accountCombo),
+                LoanRow(LabelWidth, L.T("Categoria"), categoryCombo),
+                LoanRow(LabelWidth, L.T("Conto"), accountCombo),
                 new Border
                 {
-                    Background = Theme.Card, CornerRadius = new CornerRadius(Theme.Tokens.Radius.M), Padding = new Thickness(12),
-                    Child = new Parts.Loan.LoanAmortizationTable
-                    {
-                        ProjectedLoan = draft,
-                        Preview = preview,
-                        Installment = installment,
-                        Interest = interest,
-                    },
+                    Background = Theme.Brush("CardBrush"), CornerRadius = new CornerRadius(8), Padding = new Thickness(12),
+                    Child = preview,
                 },
                 new StackPanel
                 {
-                    Margin = new Thickness(0, Theme.Tokens.Spacing.M, 0, 0),
+                    Margin = new Thickness(0, 12, 0, 0),
                     Children =
                     {
                         recurringToggle,
@@ -204,19 +187,19 @@ public sealed class LoanEditorWindow : SheetWindow
                 },
                 new WrapPanel
                 {
-                    Margin = new Thickness(0, Theme.Tokens.Spacing.M, 0, 0),
+                    Margin = new Thickness(0, 12, 0, 0),
                     Orientation = Orientation.Horizontal,
                     Children =
                     {
-                        Parts.TextButton(Str.Misc.Cancel, primary: false, Close),
-                        Parts.TextButton(Str.Misc.Save, primary: true, () =>
+                        UI.Button(L.T("Annulla"), Close),
+                        UI.Primary(L.T("Salva"), () =>
                         {
                             // The draft is rebuilt on Save, so an invalid principal or rate is
                             // reported here even though the preview just hid.
                             var item = draft();
                             if (item is null)
                             {
-                                Parts.ShowError(error, CoreException.Describe(ErrorCode.InvalidAmount));
+                                Parts.ShowError(error, CoreException.Describe(ErrorCode.InvalidLoan));
                                 return;
                             }
                             // The recurring rule id is taken from the ledger's current copy of
@@ -255,7 +238,7 @@ public sealed class LoanEditorWindow : SheetWindow
         var header = new TextBlock
         {
             Text = label,
-            Margin = new Thickness(0, 0, Theme.Tokens.Spacing.S, 0),
+            Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(header, 0);

@@ -68,9 +68,9 @@ public static class Parts
         // Any alert kind not listed, present or future, falls to the critical down-arrow symbol.
         var (symbol, tint) = alert.Kind switch
         {
-            AlertKind.ExpenseSpike => ("chart.line.uptrend.xyaxis", Theme.StatusWarning),
-            AlertKind.OutlierAmount => ("doc.on.doc", Theme.StatusWarning),
-            AlertKind.DuplicateCandidate => ("exclamationmark.triangle.fill", Theme.StatusCritical),
+            AlertKind.UnusualSpending => ("chart.line.uptrend.xyaxis", Theme.StatusWarning),
+            AlertKind.PossibleDuplicate => ("doc.on.doc", Theme.StatusWarning),
+            AlertKind.LowBalance => ("exclamationmark.triangle.fill", Theme.StatusCritical),
             _ => ("arrow.down.right.circle.fill", Theme.StatusCritical),
         };
 

@@ -39,7 +39,7 @@ public sealed class RecurringScreen(LedgerViewModel model, MainWindow main) : Sc
                 : Amount(Fmt.CurrencySigned(rule.Kind == TransactionKind.Income ? rule.Amount : -rule.Amount),
                     rule.Kind == TransactionKind.Income ? "IncomeBrush" : "ExpenseBrush");
             return HStack(12,
-                Fill(VStack(2, head, WithMargin(Caption(Details(rule)), 30, 0, 0, 0))),
+                UI.Fill(VStack(2, head, UI.WithMargin(Caption(Details(rule)), 30, 0, 0, 0))),
                 amount,
                 Parts.RowActions(() => Edit(rule), () => Model.DeleteRecurringRule(rule.Id), L.T("Elimina la ricorrenza; i movimenti già creati restano")));
         });
@@ -86,6 +86,7 @@ public sealed partial class RecurringEditorWindow : SheetWindow
     public static string Describe(Frequency frequency, DateTime start) => frequency switch
     {
         Frequency.Weekly => L.F("ogni %@", Fmt.Weekday(start)),
+        Frequency.Quarterly => L.F("ogni tre mesi, il giorno %lld", start.Day),
         Frequency.Yearly => L.F("ogni anno, il %@", Fmt.DayMonth(start)),
         _ => L.F("ogni mese, il giorno %lld", start.Day),
     };

@@ -34,7 +34,7 @@ public sealed class RulesScreen(LedgerViewModel model, MainWindow main) : Scroll
             return HStack(12,
                 new TextBlock { Text = "«" + rule.Pattern + "»", Style = Style("BodyStrongText"), TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center },
                 Icon("arrow.right", 12, "SecondaryTextBrush"),
-                Fill(Parts.Category(Ledger.Category(rule.CategoryId), 22)),
+                UI.Fill(Parts.Category(Ledger.Category(rule.CategoryId), 22)),
                 HStack(4, up, down),
                 Parts.RowActions(() => Edit(rule), () => Model.DeleteCategoryRule(rule.Id)));
         });

@@ -101,7 +101,7 @@ public sealed class ScenariosScreen(LedgerViewModel model, MainWindow main) : Sc
             case ScenarioChange.MonthlyExpense(var amount):
                 // The focus key carries the adjustment Id so that, after the page is rebuilt,
                 // focus can go back to this same field.
-                var value = OnCommit(FocusKey(Field(Fmt.Editable(amount, 0, 2), "€", 90, true), "scenario-" + adjustment.Id),
+                var value = UI.OnCommit(UI.FocusKey(Field(Fmt.Editable(amount, 0, 2), "€", 90, true), "scenario-" + adjustment.Id),
                     text =>
                     {
                         // Text that does not parse is ignored and the previous amount stays. A
@@ -165,12 +165,12 @@ public sealed class ScenariosScreen(LedgerViewModel model, MainWindow main) : Sc
 
     private static VStack Goals(ScenarioResult result) => VStack(8,
         Parts.SectionHeader(L.T("Obiettivi di risparmio")),
-        WithMargin(Caption(L.T("Se metti da parte la differenza, oltre ai versamenti di finora:")), 4, 0, 4, 0),
+        UI.WithMargin(Caption(L.T("Se metti da parte la differenza, oltre ai versamenti di finora:")), 4, 0, 4, 0),
         Parts.ListCard(result.Goals.Select(Rows)));
 
     private static UIElement Rows(GoalImpact impact) => HStack(12,
             new IconBadge { Symbol = impact.Goal.Symbol, Tint = Tints.Pink, Size = 24 },
-            Fill(new TextBlock { Text = impact.Goal.Name, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center }),
+            UI.Fill(new TextBlock { Text = impact.Goal.Name, TextTrimming = TextTrimming.CharacterEllipsis, VerticalAlignment = VerticalAlignment.Center }),
             Secondary(Describe(impact.BaselineDate), 14), Icon("arrow.right", 12, "SecondaryTextBrush"), Text(Describe(impact.ScenarioDate), bold: true));
 
     private static string Describe(DateTime? date) => date is { } value ? Parts.MonthYear(value) : L.T("mai, a questo ritmo");

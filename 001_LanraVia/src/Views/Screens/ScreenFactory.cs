@@ -21,7 +21,7 @@ public static class ScreenFactory
         Screen.Recurring => new RecurringScreen(model, main),
         Screen.Rules => new RulesScreen(model, main),
         Screen.Work => new WorkScreen(model, main),
-        Screen.Search => new SearchScreen(model, main),
+        Screen.Search => new SearchScreen(model, main, null),
         Screen.SavedSearch => new SearchScreen(model, main, model.Ledger.SavedSearches.FirstOrDefault(search => search.Id == item.SearchId)),
         Screen.Goals => new GoalsScreen(model, main),
         Screen.Wealth => new WealthScreen(model, main),

@@ -70,7 +70,7 @@ public sealed class SearchScreen : ScreenView
         table.Visibility = Visibility.Visible;
         // The account column is shown only when accounts are in use and the results are not
         // already limited to one account.
-        table.Show(results, Model.ShowsAccounts && filter.AccountId is null, select: true);
+        table.Show(results, Model.ShowsAccounts && filter.AccountId is null, showsYear: true);
     }
 
     /// <summary>
@@ -105,7 +105,7 @@ public sealed class SearchScreen : ScreenView
         custom.Visibility = filter.Period == FilterPeriod.Custom ? Visibility.Visible : Visibility.Collapsed;
         period.SelectionChanged += (_, _) =>
         {
-            var value = UI.Selected(period);
+            var value = UI.Selected<FilterPeriod>(period);
             // The custom date row is toggled here by hand because the row is built once and does
             // not rebind to the filter.
             custom.Visibility = value == FilterPeriod.Custom ? Visibility.Visible : Visibility.Collapsed;

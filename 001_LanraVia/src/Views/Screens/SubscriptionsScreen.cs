@@ -54,7 +54,7 @@ public sealed class SubscriptionsScreen(LedgerViewModel model, MainWindow main) 
             title.Children.Add(Badge(L.T("Non è arrivato"), "clock.badge.exclamationmark", Theme.StatusCritical));
         var details = UI.Caption(Details(subscription));
         details.TextWrapping = TextWrapping.Wrap;
-        var month = UI.Amount(Fmt.Currency(subscription.Amount), fontSize: 14);
+        var month = UI.Amount(Fmt.Currency(subscription.Amount), size: 14);
         month.HorizontalAlignment = HorizontalAlignment.Right;
         var year = UI.Caption(L.F("%@ all'anno", Fmt.Currency(subscription.AnnualCost)));
         year.HorizontalAlignment = HorizontalAlignment.Right;
@@ -62,9 +62,9 @@ public sealed class SubscriptionsScreen(LedgerViewModel model, MainWindow main) 
         // itself appears only when the Recurring feature is allowed, and otherwise the slot stays
         // empty.
         UIElement? recurring = subscription.IsRecurring
-            ? UI.HStack(4, UI.Icon("arrow.triangle.2.circlepath", 12, foreground: "SecondaryTextBrush"),
+            ? UI.HStack(4, UI.Icon("arrow.triangle.2.circlepath", 12, brush: "SecondaryTextBrush"),
                 UI.Caption(L.T("Già ricorrente")))
-            : Model.Allows(PaidFeature.Recurring)
+            : Model.Allows(PaidFeature.RecurringTransactions)
                 ? UI.Button(L.T("Rendi ricorrente"), () => MakeRecurring(subscription), "DialogButton") : null;
         var more = UI.MenuButton(UI.Icon("ellipsis"), () => new System.Windows.Controls.ContextMenu
         {
@@ -93,7 +93,7 @@ public sealed class SubscriptionsScreen(LedgerViewModel model, MainWindow main) 
     }
 
     private static HStack Badge(string text, string symbol, Color color) =>
-        UI.HStack(4, UI.Icon(symbol, 12, foreground: new SolidColorBrush(color)), UI.Caption(text));
+        UI.HStack(4, UI.Icon(symbol, 12, brush: new SolidColorBrush(color)), UI.Caption(text));
 
     private void MakeRecurring(DetectedSubscription subscription)
     {
@@ -146,8 +146,8 @@ public sealed class AlertsScreen(LedgerViewModel model, MainWindow main) : Scrol
     /// </summary>
     private static string Title(AlertKind kind) => kind switch
     {
-        AlertKind.UnusualCategorySpending => L.T("Spesa insolita in una categoria"),
-        AlertKind.PossibleDuplicates => L.T("Possibili addebiti doppi"),
+        AlertKind.UnusualSpending => L.T("Spesa insolita in una categoria"),
+        AlertKind.PossibleDuplicate => L.T("Possibili addebiti doppi"),
         AlertKind.LowBalance => L.T("Saldo di un conto sotto la soglia"),
         _ => L.T("Previsione di fine mese negativa"),
     };
@@ -162,7 +162,7 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
     private Guid? selected;
     private string? addError;
     private string newName = "";
-    private SharedEntryKind kind = SharedEntryKind.TheyPaidMe;
+    private SharedEntryKind kind = SharedEntryKind.PaymentReceived;
     private string amountText = "";
     private DateTime date = DateTime.Today;
     private string note = "";
@@ -275,7 +275,7 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
     private void Select(Guid id)
     {
         selected = id;
-        kind = SharedEntryKind.TheyPaidMe;
+        kind = SharedEntryKind.PaymentReceived;
         amountText = "";
         date = DateTime.Today;
         note = "";
@@ -303,11 +303,11 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
             new IconBadge { Symbol = "person.fill", Tint = Tints.Blue, Size = 32 },
             UI.Fill(title), Balance(balance), Parts.IconAction("trash", L.T("Elimina…"), () => ConfirmDeletion(person))));
         var kinds = UI.Picker(
-            [(SharedEntryKind.TheyPaidMe, L.T("Mi ha restituito")),
-             (SharedEntryKind.IPaidThem, L.T("Gli ho restituito")),
-             (SharedEntryKind.ISpentForThem, L.T("Ha pagato per me"))],
+            [(SharedEntryKind.PaymentReceived, L.T("Mi ha restituito")),
+             (SharedEntryKind.PaymentMade, L.T("Gli ho restituito")),
+             (SharedEntryKind.TheyPaidForMe, L.T("Ha pagato per me"))],
             kind, value => kind = value);
-        var amount = UI.OnEnter(UI.FocusKey(UI.Field(amountText, L.T("0,00"), numeric: true), "shared-amount"), () => Record(person));
+        var amount = UI.OnEnter(UI.FocusKey(UI.Field(amountText, L.T("0,00"), alignRight: true), "shared-amount"), () => Record(person));
         amount.TextChanged += (_, _) => amountText = amount.Text;
         var noteField = UI.OnEnter(UI.FocusKey(UI.Field(note, L.T("Facoltativa")), "shared-note"), () => Record(person));
         noteField.TextChanged += (_, _) => note = noteField.Text;
@@ -318,7 +318,7 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
             // A positive balance means the person owes the user, so settling is a repayment they
             // made (TheyPaidMe). A negative one is the user paying them back. The amount is always
             // positive, e.g. a balance of -12.50 fills "12,50" with IPaidThem.
-            kind = balance > 0 ? SharedEntryKind.TheyPaidMe : SharedEntryKind.IPaidThem;
+            kind = balance > 0 ? SharedEntryKind.PaymentReceived : SharedEntryKind.PaymentMade;
             amountText = Fmt.Editable(Math.Abs(balance), 2, 2);
             Refresh();
         }, "DialogButton");

@@ -280,7 +280,7 @@ public sealed class TransactionRow
     /// Transfers show the unsigned amount, other movements the signed one.
     /// </summary>
     public string AmountText => amountText ??= transaction.IsTransfer
-        ? Fmt.Currency(transaction.Amount) : Fmt.CurrencySigned(transaction.SignedAmount, signed: true);
+        ? Fmt.Currency(transaction.Amount) : Fmt.CurrencySigned(transaction.SignedAmount);
     public Brush AmountBrush { get; }
     /// <summary>
     /// The original amount appears only when both a currency code and an original amount are set;

@@ -63,7 +63,7 @@ public sealed class TransactionsScreen : ScreenView
         table.Visibility = Visibility.Visible;
         // The account column is shown only when accounts are in use and no single account is
         // selected, since otherwise every row would name the same account.
-        table.Show(transactions, showAccount: Model.ShowsAccounts && Model.SelectedAccountId == null, search: false);
+        table.Show(transactions, showsAccount: Model.ShowsAccounts && Model.SelectedAccountId == null, showsYear: false);
     }
 
     private VStack Header(bool hasRows)
@@ -233,7 +233,7 @@ public sealed class TransactionsScreen : ScreenView
             var index = details.RowDefinitions.Count;
             details.RowDefinitions.Add(new RowDefinition());
             var name = UI.Text(label, bold: bold);
-            var figure = UI.Amount(Fmt.CurrencySigned(value), fontSize: 14, bold: bold);
+            var figure = UI.Amount(Fmt.CurrencySigned(value), size: 14, bold: bold);
             figure.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             figure.Margin = new Thickness(16, 0, 0, 6);
             name.Margin = new Thickness(0, 0, 0, 6);
@@ -299,7 +299,7 @@ public sealed class TransactionsScreen : ScreenView
         {
             grid.Children.Add(StartCard("square.and.arrow.down", Tints.Teal,
                 L.T("Importa dalla banca"), L.T("Il file CSV del tuo estratto conto."),
-                plan: Model.Allows(PaidFeature.Import) ? null : Edition.Pro,
+                plan: Model.Allows(PaidFeature.CsvImport) ? null : Edition.Pro,
                 action: Model.RequestImport));
             grid.Children.Add(StartCard("sparkles", Tints.Purple,
                 L.T("Prova con dati di esempio"), L.T("Un anno di movimenti finti, per vedere come funziona."),
@@ -367,7 +367,7 @@ public sealed class TransactionsScreen : ScreenView
         // A single row gets its own wording; any other count is formatted into the plural message.
         var message = ids.Count == 1 ? L.T("Eliminare il movimento?") : L.F("Eliminare %lld movimenti?", ids.Count);
         // Nothing is deleted unless the user confirms the destructive dialog.
-        if (!Dialogs.Confirm(Main, message, destructiveTitle: L.T("Elimina"), isDestructive: true)) return;
+        if (!Dialogs.Confirm(Main, message, "", confirm: L.T("Elimina"), destructive: true)) return;
         Model.Delete(ids);
     }
 }

@@ -26,7 +26,7 @@ public sealed class ValuationWindow : SheetWindow
 
         // The current value is given only as placeholder, so an empty field is passed as empty
         // text to AddValuation.
-        var value = UI.Field("", Fmt.Editable(asset.CurrentValue), trailing: true);
+        var value = UI.Field("", Fmt.Editable(asset.CurrentValue), alignRight: true);
         UI.AutomationName(value, L.T("Nuovo valore (€)"));
 
         var error = Parts.ErrorLine();

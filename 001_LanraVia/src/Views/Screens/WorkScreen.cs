@@ -125,8 +125,8 @@ public sealed class UnemploymentEditorWindow : SheetWindow
     private readonly TextBlock error;
 
     public UnemploymentEditorWindow(LedgerViewModel model, UnemploymentPeriod? period, bool endingNow = false)
-        : base(period is null ? L.T("Nuova disoccupazione") : L.T("Disoccupazione"))
     {
+        Title = (period is null ? L.T("Nuova disoccupazione") : L.T("Disoccupazione")) + " – LanraVia";
         // An empty Guid marks a new period when it is passed to the save call, while editing keeps
         // the existing id.
         id = period?.Id ?? Guid.Empty;
@@ -136,11 +136,9 @@ public sealed class UnemploymentEditorWindow : SheetWindow
         end = period?.End ?? DateTime.Today;
         // «Ho ripreso a lavorare» apre una data di fine di default.
         hasEnd = period?.End is not null || endingNow;
-        UI.Spacing(ContentStack, 14);
 
-        var dates = UI.VStack(10, UI.FormRow(L.T("Inizio"), UI.DateOnly(start, d => start = d)));
-        var endRow = UI.Grid(new double[] { 116, double.NaN }, UI.VCenter(UI.Text(L.T("Fine"))),
-            UI.DateOnly(end, d => end = d));
+        var dates = UI.VStack(10, UI.FormRow(L.T("Inizio"), UI.Date(start, d => start = d)));
+        var endRow = UI.FormRow(L.T("Fine"), UI.Date(end, d => end = d));
         // The end row is only collapsed, not removed, so a date picked before the toggle is turned
         // off is still there if it is turned back on.
         endRow.Visibility = hasEnd ? Visibility.Visible : Visibility.Collapsed;
@@ -151,13 +149,9 @@ public sealed class UnemploymentEditorWindow : SheetWindow
         }));
         dates.Children.Add(endRow);
         dates.Children.Add(UI.Caption(L.T("Senza una data di fine, la disoccupazione continua finché non viene chiusa.")));
-        Padded(UI.Section(L.T("Periodo"), dates), bottom: 0);
 
-        var note = UI.TextField(period?.Note ?? "", L.T("Facoltativa"));
-        Padded(UI.Section(L.T("Nota"), note));
-
-        error = UI.Error();
-        Padded(error, bottom: 0);
+        var note = UI.Field(period?.Note ?? "", L.T("Facoltativa"));
+        error = Parts.ErrorLine();
 
         var save = UI.Primary(L.T("Salva"), () =>
         {
@@ -172,6 +166,7 @@ public sealed class UnemploymentEditorWindow : SheetWindow
             // message appears in the error line.
             if (failure is null) Close(); else Parts.ShowError(error, failure);
         });
-        Footer(UI.HStack(8, UI.Fill(UI.TextElement()), CancelButton(), save));
+        SetBody(UI.VStack(14, Parts.Section(L.T("Periodo"), null, dates), Parts.Section(L.T("Nota"), null, note), error),
+            UI.Button(L.T("Annulla"), Close), save);
     }
 }

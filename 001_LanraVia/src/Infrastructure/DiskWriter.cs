@@ -65,7 +65,9 @@ public sealed class DiskWriter
             }
 
             // Attachments are committed only after the ledger write succeeds or is superseded, so
-            // a rejected ledger never commits files it references.
+            // a rejected ledger never commits files it references. Without a store that may be
+            // touched (see LedgerViewModel.AttachmentCleanup) they stay where they are.
+            if (save.AttachmentStore is null) return;
             foreach (var attachment in save.Ledger.Transactions.SelectMany(item => item.Attachments))
             {
                 save.AttachmentStore.Commit(attachment.Id);
@@ -111,7 +113,7 @@ public sealed class DiskWriter
         catch (AggregateException) { }
     }
 
-    public sealed record Save(Core.Ledger Ledger, Core.LedgerStore Store, Core.AttachmentStore AttachmentStore, IReadOnlyList<Core.Attachment> UnsavedAttachments)
+    public sealed record Save(Core.Ledger Ledger, Core.LedgerStore Store, Core.AttachmentStore? AttachmentStore, IReadOnlyList<Core.Attachment> UnsavedAttachments)
     {
         /// <summary>
         /// Captured when the record is built, not when it is written. A delayed write therefore

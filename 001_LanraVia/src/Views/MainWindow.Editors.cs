@@ -45,6 +45,11 @@ public sealed partial class MainWindow
             model.ErrorMessage = null;
             Dialogs.Message(this, message);
         }
+        else if (profiles.ErrorMessage is { } profileMessage)
+        {
+            profiles.ErrorMessage = null;
+            Dialogs.Message(this, profileMessage);
+        }
         else if (model.UpsellFeature is { } feature)
         {
             model.UpsellFeature = null;
@@ -108,7 +113,13 @@ public sealed class TransactionEditorWindow : SheetWindow
         var mode = UI.Segmented(modes, draft.IsTransfer ? 2 : draft.Kind == TransactionKind.Income ? 1 : 0, SetMode);
 
         var amount = UI.Field(draft.AmountText, L.T("0,00"), null, true);
-        amount.TextChanged += (_, _) => draft = draft with { AmountText = amount.Text };
+        amount.TextChanged += (_, _) =>
+        {
+            draft = draft with { AmountText = amount.Text };
+            // Shares are equal parts of the amount, so they follow it.
+            if (draft.Shares.Count > 0)
+                draft = draft with { Shares = Ledger.EqualShares(draft.Amount ?? 0, draft.Shares.Select(share => share.PersonId).ToList()) };
+        };
         var note = UI.Field(draft.Note, L.T("Facoltativa"));
         note.TextChanged += (_, _) => draft = draft with { Note = note.Text };
         var rows = new List<UIElement?>

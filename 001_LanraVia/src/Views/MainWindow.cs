@@ -75,6 +75,7 @@ public sealed partial class MainWindow : Window
         profiles.PropertyChanged += OnProfilesChanged;
         Theme.Changed += OnModelChanged;
         Attach(model);
+        Loaded += (_, _) => AnswerRequests();
         Closing += (_, _) => WindowPlacement.Save(this);
         Closed += (_, _) =>
         {
@@ -115,11 +116,7 @@ public sealed partial class MainWindow : Window
         {
             Rebuild();
         }
-        if (profiles.ErrorMessage is { } message)
-        {
-            profiles.ErrorMessage = null;
-            Dispatcher.BeginInvoke(() => Dialogs.Message(this, message));
-        }
+        Dispatcher.BeginInvoke(AnswerRequests);
     }
 
     private void OnModelChanged(object? sender, EventArgs e) => Rebuild();

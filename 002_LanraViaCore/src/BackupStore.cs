@@ -60,7 +60,10 @@ public sealed class BackupStore
             var info = Path.Combine(directory, "backup.json");
             if (!DateTime.TryParseExact(Path.GetFileName(directory), Stamp, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date)
                 || !File.Exists(info) || !File.Exists(Path.Combine(directory, "movimenti.json"))) continue;
-            var name = JsonNode.Parse(File.ReadAllText(info)) is JsonObject json ? J.GetStr(json, "profileName") : null;
+            string? name;
+            // An unreadable description costs the copy its name, not its place in the list.
+            try { name = JsonNode.Parse(File.ReadAllText(info)) is JsonObject json ? J.GetStr(json, "profileName") : null; }
+            catch (System.Text.Json.JsonException) { name = null; }
             result.Add(new BackupInfo(directory, date, profileId, name));
         }
         return result.OrderByDescending(item => item.Date).ToList();

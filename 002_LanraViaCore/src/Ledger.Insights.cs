@@ -65,7 +65,8 @@ public sealed partial class Ledger
 
     /// <summary>
     /// Expenses that repeat with the same note, a steady amount and a weekly, monthly or yearly
-    /// rhythm, still going on, that no recurring movement covers yet and that were not ignored.
+    /// rhythm (three charges, two for a yearly one), still going on and not ignored; those a
+    /// recurring movement already makes are marked <see cref="DetectedSubscription.IsRecurring"/>.
     /// Their key is the folded note. The most expensive first.
     /// </summary>
     public IReadOnlyList<DetectedSubscription> DetectSubscriptions(DateTime now)
@@ -73,19 +74,19 @@ public sealed partial class Ledger
         var covered = recurringRules.Select(rule => Fmt.Folded(rule.Note.Trim())).ToHashSet();
         var found = new List<DetectedSubscription>();
         var groups = transactions
-            .Where(item => item.CountsInTotals && item.Kind == TransactionKind.Expense && item.RecurringRuleId is null && item.Note.Trim().Length > 0)
+            .Where(item => item.CountsInTotals && item.Kind == TransactionKind.Expense && item.Note.Trim().Length > 0)
             .GroupBy(item => Fmt.Folded(item.Note.Trim()));
         foreach (var group in groups)
         {
-            if (covered.Contains(group.Key) || ignoredSubscriptions.Contains(group.Key)) continue;
+            if (ignoredSubscriptions.Contains(group.Key)) continue;
             var all = group.OrderBy(item => item.Date).ToList();
             var recent = all.TakeLast(6).ToList();
-            if (recent.Count < 3) continue;
+            if (recent.Count < 2) continue;
             var gaps = recent.Zip(recent.Skip(1), (a, b) => Cal.DayNumber(b.Date) - Cal.DayNumber(a.Date)).ToList();
             Frequency? rhythm = gaps.All(gap => gap is >= 5 and <= 9) ? Frequency.Weekly
                 : gaps.All(gap => gap is >= 26 and <= 35) ? Frequency.Monthly
                 : gaps.All(gap => gap is >= 350 and <= 380) ? Frequency.Yearly : null;
-            if (rhythm is not { } frequency) continue;
+            if (rhythm is not { } frequency || (frequency != Frequency.Yearly && recent.Count < 3)) continue;
             var amounts = recent.Select(item => item.Amount).Order().ToList();
             var median = amounts[amounts.Count / 2];
             if (amounts.Any(amount => Math.Abs(amount - median) > median * 0.2m)) continue;
@@ -98,6 +99,7 @@ public sealed partial class Ledger
                 Id = group.Key, Name = last.Note.Trim(), CategoryId = last.CategoryId, AccountId = last.AccountId,
                 Frequency = frequency, Amount = last.Amount, PreviousAmount = recent[^2].Amount, Occurrences = all.Count,
                 LastDate = last.Date, NextExpected = next,
+                IsRecurring = covered.Contains(group.Key) || all.Any(item => item.RecurringRuleId is not null),
             });
         }
         return found.OrderByDescending(item => item.MonthlyCost).ToList();

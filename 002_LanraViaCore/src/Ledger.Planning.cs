@@ -89,12 +89,16 @@ public sealed partial class Ledger
         return transaction;
     }
 
-    /// <summary>Puts every movement in the category its rules say; returns how many changed category.</summary>
+    /// <summary>
+    /// Puts the movements left in the "other" category of their kind in the category their rules
+    /// say; returns how many changed category.
+    /// </summary>
     public int ApplyCategoryRules()
     {
         var changed = 0;
         for (var index = 0; index < transactions.Count; index++)
         {
+            if (transactions[index].CategoryId != TransactionCategory.FallbackId(transactions[index].Kind)) continue;
             var categorized = Categorized(transactions[index]);
             if (categorized.CategoryId == transactions[index].CategoryId) continue;
             transactions[index] = categorized;

@@ -49,10 +49,15 @@ public class InsightsTests
         ignored.RestoreIgnoredSubscriptions();
         Assert.Single(ignored.DetectSubscriptions(Now));
 
+        Assert.False(found.IsRecurring);
         ledger.MakeRecurring(found);
-        Assert.Empty(ledger.DetectSubscriptions(Now));
+        Assert.True(Assert.Single(ledger.DetectSubscriptions(Now)).IsRecurring);
         Assert.Equal(0, ledger.GenerateRecurring(Now));
         Assert.Equal(1, ledger.GenerateRecurring(found.NextExpected));
+
+        // A yearly one shows with two charges.
+        var yearly = new Ledger([Expense(60, "svago", Now.AddYears(-1), "Dominio web"), Expense(62, "svago", Now.AddDays(-2), "Dominio web")]);
+        Assert.Equal(Frequency.Yearly, Assert.Single(yearly.DetectSubscriptions(Now)).Frequency);
     }
 
     [Fact]

@@ -31,7 +31,8 @@ public class PlanningTests
     [Fact]
     public void CategoryRulesApplyInOrderAndOnImport()
     {
-        var ledger = new Ledger([Expense(30, "altre-uscite", note: "ESSELUNGA Milano"), Income(5, "altre-entrate", note: "Rimborso Esselunga")]);
+        var ledger = new Ledger([Expense(30, "altre-uscite", note: "ESSELUNGA Milano"), Income(5, "altre-entrate", note: "Rimborso Esselunga"),
+            Expense(8, "svago", note: "Esselunga")]);
         var shop = new CategoryRule("esselunga", "spesa");
         var fun = new CategoryRule("milano", "svago");
         ledger.SaveCategoryRule(fun);
@@ -39,9 +40,10 @@ public class PlanningTests
         ledger.MoveCategoryRule(shop.Id, -1);
         Assert.Equal([shop.Id, fun.Id], ledger.CategoryRules.Select(rule => rule.Id));
 
-        // The first rule wins, and only onto a category of the movement's kind.
+        // The first rule wins, only onto a category of the movement's kind, and only for what is
+        // left in an "other" category.
         Assert.Equal(1, ledger.ApplyCategoryRules());
-        Assert.Equal(["spesa", "altre-entrate"], ledger.Transactions.Select(item => item.CategoryId));
+        Assert.Equal(["spesa", "altre-entrate", "svago"], ledger.Transactions.Select(item => item.CategoryId));
         Assert.Equal("spesa", ledger.Categorized(Expense(3, "altre-uscite", note: "esselunga")).CategoryId);
 
         Assert.Equal(ErrorCode.EmptyPattern, Code(() => ledger.SaveCategoryRule(new CategoryRule("  ", "spesa"))));

@@ -14,11 +14,14 @@ public sealed record BackupOwner(Guid ProfileId, string ProfileName)
 
 /// <summary>
 /// The backup folder: dated copies of movimenti.json and of the attachments folder, each in a
-/// folder of its own, kept apart per profile (under «Profili/&lt;id&gt;»).
+/// folder of its own, kept apart per profile (under «Profili/&lt;id&gt;»), the last <see cref="Kept"/> of each.
 /// </summary>
 public sealed class BackupStore
 {
     private const string Stamp = "yyyy-MM-dd HH-mm-ss-fff";
+
+    /// <summary>How many copies are kept for each profile (and for the main finances); older ones go.</summary>
+    public const int Kept = 10;
 
     public BackupStore(string folder) => Folder = folder;
 
@@ -47,6 +50,7 @@ public sealed class BackupStore
         // Written last: a copy cut short has no backup.json and is not listed.
         File.WriteAllText(Path.Combine(target, "backup.json"),
             J.Obj(("profileName", J.OptStr(owner?.ProfileName))).ToJsonString(J.Pretty));
+        foreach (var old in List(owner?.ProfileId).Skip(Kept)) Directory.Delete(old.Folder, recursive: true);
     }
 
     /// <summary>The complete copies of the profile (or of the main finances), newest first.</summary>

@@ -251,8 +251,7 @@ public sealed partial class Ledger
     /// </summary>
     public ScenarioResult Simulate(IReadOnlyList<ScenarioAdjustment> adjustments, DateTime now, int months)
     {
-        var basis = Enumerable.Range(1, months).Select(back => Cal.MonthInterval(Cal.StartOfMonth(now).AddMonths(-back)))
-            .Where(interval => transactions.Any(item => interval.Includes(item.Date))).ToList();
+        var basis = CompleteMonths(now, months);
         if (basis.Count == 0) return new ScenarioResult(0, 0, 0, 0, 0, [], []);
 
         var totals = basis.Select(Totals).ToList();

@@ -45,7 +45,7 @@ public sealed partial class Ledger
             if (due.Count == 0) continue;
             foreach (var date in due)
             {
-                if (rule.CategoryId == TransactionCategory.SalaryId && IsUnemployed(date)) continue;
+                if (Paused(rule, date)) continue;
                 transactions.Add(rule.TransactionOn(date));
                 added++;
             }
@@ -53,6 +53,10 @@ public sealed partial class Ledger
         }
         return added;
     }
+
+    /// <summary>A salary is not paid on a day of unemployment.</summary>
+    private bool Paused(RecurringRule rule, DateTime date) =>
+        rule.Kind == TransactionKind.Income && rule.CategoryId == TransactionCategory.SalaryId && IsUnemployed(date);
 
     // ---- category rules ----
 
@@ -189,8 +193,9 @@ public sealed partial class Ledger
 
     /// <summary>
     /// The current month's projection: what happened up to today, the recurring movements still
-    /// due this month, and the variable expenses still expected, from the average of the last
-    /// <paramref name="months"/> complete months that have movements, for the days left.
+    /// due this month (no salary while unemployed), and the variable expenses still expected for the days left, at the daily
+    /// average of the last <paramref name="months"/> complete months that have movements (of the
+    /// days passed of this month, when there are none).
     /// </summary>
     public MonthForecast Forecast(DateTime now, int months)
     {
@@ -201,23 +206,28 @@ public sealed partial class Ledger
         decimal upcomingIncome = 0, upcomingExpenses = 0;
         foreach (var rule in recurringRules.Where(rule => rule.TransferToAccountId is null))
         {
-            var due = rule.Occurrences(Cal.Max(tomorrow.AddTicks(-1), rule.LastGenerated ?? Cal.DistantPast), month.End.AddTicks(-1)).Count;
+            var due = rule.Occurrences(Cal.Max(tomorrow.AddTicks(-1), rule.LastGenerated ?? Cal.DistantPast), month.End.AddTicks(-1))
+                .Count(date => !Paused(rule, date));
             if (rule.Kind == TransactionKind.Income) upcomingIncome += due * rule.Amount;
             else upcomingExpenses += due * rule.Amount;
         }
 
-        var variable = VariableExpensesByMonth(now, months);
+        var basis = CompleteMonths(now, months);
+        var daily = basis.Count > 0
+            ? basis.Sum(VariableExpenses) / basis.Sum(interval => (interval.End - interval.Start).Days)
+            : VariableExpenses(new DateInterval(month.Start, tomorrow)) / now.Day;
         var daysRemaining = Cal.DaysInMonth(now) - now.Day;
-        var estimate = variable.Count == 0 ? 0
-            : Dec.Cents(variable.Average() * daysRemaining / Cal.DaysInMonth(now));
-        return new MonthForecast(actual, new PeriodTotals(upcomingIncome, upcomingExpenses), estimate, daysRemaining, variable.Count);
+        return new MonthForecast(actual, new PeriodTotals(upcomingIncome, upcomingExpenses), Dec.Cents(daily * daysRemaining),
+            daysRemaining, basis.Count);
     }
 
-    /// <summary>The expenses not made by a recurring rule in each of the last complete months that have movements.</summary>
-    private List<decimal> VariableExpensesByMonth(DateTime now, int months) =>
+    /// <summary>The last <paramref name="months"/> complete months before the one of <paramref name="now"/> that have movements.</summary>
+    private List<DateInterval> CompleteMonths(DateTime now, int months) =>
         Enumerable.Range(1, months).Select(back => Cal.MonthInterval(Cal.StartOfMonth(now).AddMonths(-back)))
-            .Where(interval => transactions.Any(item => interval.Includes(item.Date)))
-            .Select(interval => transactions.Where(item => item.CountsInTotals && item.Kind == TransactionKind.Expense
-                && item.RecurringRuleId is null && interval.Includes(item.Date)).Sum(item => item.Amount))
-            .ToList();
+            .Where(interval => transactions.Any(item => interval.Includes(item.Date))).ToList();
+
+    /// <summary>The expenses of the interval that no recurring rule made.</summary>
+    private decimal VariableExpenses(DateInterval interval) => transactions
+        .Where(item => item.CountsInTotals && item.Kind == TransactionKind.Expense && item.RecurringRuleId is null && interval.Includes(item.Date))
+        .Sum(item => item.Amount);
 }

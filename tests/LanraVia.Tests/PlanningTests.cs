@@ -68,8 +68,10 @@ public class PlanningTests
         Assert.Equal(Now.AddDays(-1), ledger.LastSalary!.Date);
         Assert.Equal(new DateTime(2026, 7, 10, 9, 0, 0), reminder.NextNotification(Now, ledger));
 
+        Assert.Equal(2000, ledger.Forecast(Now, 3).UpcomingRecurring.Income);
         ledger.SaveUnemploymentPeriod(new UnemploymentPeriod { Start = Now.AddDays(-2) });
         Assert.NotNull(ledger.CurrentUnemployment);
+        Assert.Equal(0, ledger.Forecast(Now, 3).UpcomingRecurring.Income);
         Assert.Null(reminder.NextNotification(Now, ledger));
         Assert.Equal(ErrorCode.AlreadyUnemployed, Code(() => ledger.SaveUnemploymentPeriod(new UnemploymentPeriod { Start = Now.AddDays(5) })));
         Assert.Equal(ErrorCode.Overlapping, Code(() => ledger.SaveUnemploymentPeriod(new UnemploymentPeriod { Start = new DateTime(2026, 5, 1), End = new DateTime(2026, 5, 2) })));
@@ -123,8 +125,10 @@ public class PlanningTests
         Assert.Equal(new PeriodTotals(2000, 100), forecast.Actual);
         Assert.Equal(new PeriodTotals(0, 700), forecast.UpcomingRecurring);
         Assert.Equal((15, 2), (forecast.DaysRemaining, forecast.BasisMonths));
-        // 450 a month on average, for 15 of 30 days.
-        Assert.Equal(225, forecast.EstimatedVariableExpenses);
-        Assert.Equal(975, forecast.ProjectedBalance);
+        // 900 over the 61 days of April and May, for the 15 days left.
+        Assert.Equal(221.31m, forecast.EstimatedVariableExpenses);
+        Assert.Equal(978.69m, forecast.ProjectedBalance);
+        // Without earlier months, the days passed of this month are the basis: 100 in 15 days.
+        Assert.Equal(100, new Ledger([Expense(100, date: new DateTime(2026, 6, 2))]).Forecast(Now, 3).EstimatedVariableExpenses);
     }
 }

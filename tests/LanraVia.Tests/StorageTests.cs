@@ -23,7 +23,10 @@ public class StorageTests
         Assert.False(store.NeedsBackup(Now.AddHours(2), 86400, null));
         Assert.True(store.NeedsBackup(Now.AddDays(1), 86400, null));
 
-        var mine = Assert.Single(store.List(null));
+        // Only the last copies are kept.
+        for (var day = 1; day <= BackupStore.Kept; day++) store.MakeBackup(data, null, Now.AddDays(-day), null);
+        Assert.Equal(BackupStore.Kept, store.List(null).Count);
+        var mine = store.List(null)[0];
         Assert.Equal((Now, (string?)null), (mine.Date, mine.ProfileName));
         Assert.Equal("Luca Bianchi", Assert.Single(store.List(profile.Id)).ProfileName);
 

@@ -72,6 +72,9 @@ public class LedgerTests
         var categories = ledger.ExpensesByCategory(Cal.MonthInterval(Now));
         Assert.Equal(["spesa", "svago"], categories.Select(item => item.Id));
         Assert.Equal(0.75, categories[0].Share);
+        // With room for one slice only, the pie gathers everything in "others".
+        var slice = Assert.Single(categories.Slices(1));
+        Assert.Equal((true, 2, 40m, "Altre 2 categorie"), (slice.IsOthers, slice.OthersCount, slice.Total, slice.Name));
 
         var trend = ledger.MonthlyTotals(12, Now);
         Assert.Equal(12, trend.Count);

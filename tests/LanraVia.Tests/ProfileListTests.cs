@@ -17,4 +17,19 @@ public class ProfileListTests
         Assert.Equal(ErrorCode.ProfileMissingFirstName, Assert.Throws<CoreException>(() => list.Add(new ManagedProfile { LastName = "Neri" }, 5)).Code);
         Assert.Single(list.Usable(1));
     }
+
+    [Fact]
+    public void ProfilesAreSavedWithAFolderEach()
+    {
+        using var temp = new TempFolder();
+        var store = new ProfileStore(temp.Path);
+        var list = new ProfileList();
+        var profile = list.Add(new ManagedProfile { Kind = ProfileKind.Household, LastName = "Verdi" }, 1);
+        store.Save(list);
+
+        var loaded = store.Load();
+        Assert.Equal("Famiglia Verdi", Assert.Single(loaded.Profiles).DisplayName);
+        Assert.NotEqual(store.LedgerStoreFor(null).FilePath, store.LedgerStoreFor(profile.Id).FilePath);
+        Assert.StartsWith(store.FolderFor(profile.Id), store.AttachmentStoreFor(profile.Id).Folder);
+    }
 }

@@ -97,4 +97,23 @@ public class StorageTests
         json["kind"] = "regalo";
         Assert.Throws<FormatException>(() => Transaction.FromJson(json));
     }
+
+    [Fact]
+    public void SettingsAreKeptInTheirFileAndADamagedFileReadsAsEmpty()
+    {
+        using var temp = new TempFolder();
+        var path = Path.Combine(temp.Path, "impostazioni.json");
+        var settings = new SettingsStore(path);
+        settings.Set(SettingsStore.ShowsTrayIcon, false);
+        settings.Set(SettingsStore.Language, "en");
+        settings.Set(SettingsStore.Theme, "dark");
+        settings.Set(SettingsStore.Theme, (string?)null);
+
+        var again = new SettingsStore(path);
+        Assert.Equal((false, "en", (string?)null), (again.GetBool(SettingsStore.ShowsTrayIcon), again.GetString(SettingsStore.Language), again.GetString(SettingsStore.Theme)));
+        Assert.Null(again.GetInt(SettingsStore.Language));
+
+        File.WriteAllText(path, "{ rotto");
+        Assert.Null(new SettingsStore(path).GetString(SettingsStore.Language));
+    }
 }

@@ -50,10 +50,13 @@ public sealed class BackupStore
         // Written last: a copy cut short has no backup.json and is not listed.
         File.WriteAllText(Path.Combine(target, "backup.json"),
             J.Obj(("profileName", J.OptStr(owner?.ProfileName))).ToJsonString(J.Pretty));
-        foreach (var old in List(owner?.ProfileId).Skip(Kept)) Directory.Delete(old.Folder, recursive: true);
     }
 
-    /// <summary>The complete copies of the profile (or of the main finances), newest first.</summary>
+    /// <summary>
+    /// The complete copies of the profile (or of the main finances), newest first. Copies past the
+    /// last <see cref="Kept"/> are removed here rather than when a copy is made, so the safety copy
+    /// taken before a restore never removes the copy being restored.
+    /// </summary>
     public List<BackupInfo> List(Guid? profileId)
     {
         var folder = FolderOf(profileId);
@@ -70,7 +73,13 @@ public sealed class BackupStore
             catch (System.Text.Json.JsonException) { name = null; }
             result.Add(new BackupInfo(directory, date, profileId, name));
         }
-        return result.OrderByDescending(item => item.Date).ToList();
+        result = result.OrderByDescending(item => item.Date).ToList();
+        foreach (var old in result.Skip(Kept))
+        {
+            try { Directory.Delete(old.Folder, recursive: true); }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
+        }
+        return result.Take(Kept).ToList();
     }
 
     /// <summary>Puts the copy's data file and attachments in place of the current ones.</summary>

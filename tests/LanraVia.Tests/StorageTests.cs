@@ -36,6 +36,12 @@ public class StorageTests
         store.Restore(mine, data, attachments);
         Assert.Equal("prima", File.ReadAllText(data));
         Assert.Equal(["a.jpg"], Directory.GetFiles(attachments).Select(Path.GetFileName));
+
+        // The safety copy taken before a restore does not push out the copy being restored.
+        var oldest = store.List(null)[^1];
+        store.MakeBackup(data, attachments, Now.AddHours(3), null);
+        store.Restore(oldest, data, attachments);
+        Assert.Equal(BackupStore.Kept, store.List(null).Count);
     }
 
     [Fact]

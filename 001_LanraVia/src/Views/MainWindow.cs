@@ -26,6 +26,7 @@ public sealed partial class MainWindow : Window
     /// <summary>What the content shows, so it is rebuilt only when that changes.</summary>
     private (LedgerViewModel Model, SidebarItem Item, bool Locked)? shown;
     private bool isFillingSidebar;
+    private bool isRebuildPending;
 
     public MainWindow(ProfilesController profiles)
     {
@@ -114,17 +115,32 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            Rebuild();
+            RebuildSoon();
         }
         Dispatcher.BeginInvoke(AnswerRequests);
     }
 
-    private void OnModelChanged(object? sender, EventArgs e) => Rebuild();
+    private void OnModelChanged(object? sender, EventArgs e) => RebuildSoon();
 
     private void OnModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(LedgerViewModel.SidebarSelection)) Rebuild();
+        if (e.PropertyName == nameof(LedgerViewModel.SidebarSelection)) RebuildSoon();
         else Dispatcher.BeginInvoke(AnswerRequests);
+    }
+
+    /// <summary>
+    /// Rebuilds once the current event is over, so a picker or the sidebar is never replaced while
+    /// it is still reporting its own change; bursts of changes make one rebuild.
+    /// </summary>
+    private void RebuildSoon()
+    {
+        if (isRebuildPending) return;
+        isRebuildPending = true;
+        Dispatcher.BeginInvoke(() =>
+        {
+            isRebuildPending = false;
+            Rebuild();
+        }, System.Windows.Threading.DispatcherPriority.DataBind);
     }
 
     /// <summary>The sidebar, the toolbar and, when what it shows changed, the screen.</summary>

@@ -31,15 +31,18 @@ public sealed class LedgerStore
 
     public Ledger Load()
     {
-        seen = Fingerprint();
+        // The file is read once, so what is decoded and what is remembered are the same bytes.
+        var data = File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
+        seen = data is null ? null : Fingerprint(data);
         // A missing file gives an empty ledger, so the first run needs no setup.
-        return File.Exists(FilePath) ? Decode(File.ReadAllBytes(FilePath)) : new Ledger(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
+        return data is not null ? Decode(data) : new Ledger(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null);
     }
 
     public void Save(Ledger ledger)
     {
-        FileUtil.WriteAtomic(FilePath, Encode(ledger));
-        seen = Fingerprint();
+        var data = Encode(ledger);
+        FileUtil.WriteAtomic(FilePath, data);
+        seen = Fingerprint(data);
     }
 
     /// <summary>
@@ -49,14 +52,14 @@ public sealed class LedgerStore
     /// </summary>
     public bool SaveUnlessChangedElsewhere(Ledger ledger, IReadOnlyList<Attachment> unsaved, AttachmentStore? reconcileWith, DateTime now)
     {
-        if (Fingerprint() != seen) return false;
+        var current = File.Exists(FilePath) ? Fingerprint(File.ReadAllBytes(FilePath)) : null;
+        if (current != seen) return false;
         Save(ledger);
         reconcileWith?.RemoveOrphans(ledger.Transactions.SelectMany(item => item.Attachments).Concat(unsaved), now);
         return true;
     }
 
-    private string? Fingerprint() =>
-        File.Exists(FilePath) ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(FilePath))) : null;
+    private static string Fingerprint(byte[] data) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data));
 
     // ---- JSON ----
 

@@ -277,7 +277,7 @@ public static class SampleData
         {
             for (var month = 0; month < monthCount; month += 3)
             {
-                // Lent has about a 50% chance, Repaid about 25% and Borrowed about 25%.
+                // PaymentMade has about a 50% chance, PaymentReceived about 25% and TheyPaidForMe about 25%.
                 var kind = Chance(0.5) ? SharedEntryKind.PaymentMade : Chance(0.5) ? SharedEntryKind.PaymentReceived : SharedEntryKind.TheyPaidForMe;
                 var when = Cal.Midday(start.AddMonths(month).AddDays(rng.Next(0, 27)));
                 // This uses `continue` rather than `break`, so the Chance and Amount draws for

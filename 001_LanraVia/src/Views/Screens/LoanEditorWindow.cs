@@ -52,8 +52,8 @@ public sealed class LoanEditorWindow : SheetWindow
         var error = new TextBlock();
 
         // Builds a loan from the current inputs, or null when the principal is not positive or the
-        // rate cannot be parsed. It is shared by the preview, the amortization table and Save, so
-        // all three see the same values.
+        // rate cannot be parsed. It is shared by the preview and Save, so both see the same
+        // values.
         Func<Loan?> draft = () =>
         {
             decimal? amount = AmountParser.Parse(principal.Text);

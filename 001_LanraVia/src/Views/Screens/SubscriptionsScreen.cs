@@ -316,8 +316,8 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
         var anyAmount = balance == 0 ? null : UI.Button(L.T("Saldo tutto"), () =>
         {
             // A positive balance means the person owes the user, so settling is a repayment they
-            // made (TheyPaidMe). A negative one is the user paying them back. The amount is always
-            // positive, e.g. a balance of -12.50 fills "12,50" with IPaidThem.
+            // made (PaymentReceived). A negative one is the user paying them back. The amount is always
+            // positive, e.g. a balance of -12.50 fills "12,50" with PaymentMade.
             kind = balance > 0 ? SharedEntryKind.PaymentReceived : SharedEntryKind.PaymentMade;
             amountText = Fmt.Editable(Math.Abs(balance), 2, 2);
             Refresh();

@@ -23,6 +23,7 @@ public static class Cal
 
     public static DateTime Midday(DateTime date) => new(date.Year, date.Month, date.Day, 12, 0, 0);
     public static DateTime StartOfDay(DateTime date) => new(date.Year, date.Month, date.Day);
+    public static DateTime EndOfDay(DateTime date) => StartOfDay(date).AddDays(1).AddTicks(-1);
     public static DateTime StartOfMonth(DateTime date) => new(date.Year, date.Month, 1);
 
     public static DateInterval MonthInterval(DateTime date)

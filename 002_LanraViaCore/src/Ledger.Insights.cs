@@ -7,17 +7,17 @@ public sealed partial class Ledger
 
     /// <summary>
     /// Saves the loan; with <paramref name="createRecurring"/> its monthly installment becomes a
-    /// recurring movement (or the one already linked is brought in line), linked through
-    /// <see cref="Loan.RecurringRuleId"/>.
+    /// recurring movement, linked through <see cref="Loan.RecurringRuleId"/>; one already linked
+    /// is brought in line on every save.
     /// </summary>
     public void SaveLoan(Loan loan, bool createRecurring)
     {
         if (loan.Name.Trim().Length == 0) throw CoreException.Of(ErrorCode.WealthEmptyName);
         if (loan.Principal <= 0 || loan.Months <= 0 || loan.AnnualRate < 0) throw CoreException.Of(ErrorCode.InvalidLoan);
         loan = loan with { Name = loan.Name.Trim() };
-        if (createRecurring)
+        var existing = recurringRules.Find(rule => rule.Id == loan.RecurringRuleId);
+        if (createRecurring || existing is not null)
         {
-            var existing = recurringRules.Find(rule => rule.Id == loan.RecurringRuleId);
             var rule = (existing ?? new RecurringRule()) with
             {
                 Kind = TransactionKind.Expense, Amount = loan.Installment, CategoryId = loan.CategoryId, AccountId = loan.AccountId,
@@ -30,7 +30,12 @@ public sealed partial class Ledger
         Put(loans, loan, item => item.Id == loan.Id);
     }
 
-    public void DeleteLoan(Guid id) => loans.RemoveAll(loan => loan.Id == id);
+    /// <summary>Removes the loan and its linked recurring movement; the installments already recorded stay.</summary>
+    public void DeleteLoan(Guid id)
+    {
+        recurringRules.RemoveAll(rule => loans.Any(loan => loan.Id == id && loan.RecurringRuleId == rule.Id));
+        loans.RemoveAll(loan => loan.Id == id);
+    }
 
     public void SaveAsset(Asset asset)
     {
@@ -49,9 +54,12 @@ public sealed partial class Ledger
 
     public void DeleteAsset(Guid id) => assets.RemoveAll(asset => asset.Id == id);
 
-    /// <summary>The accounts' balances and the assets' values at the date, less what is still owed on the loans.</summary>
-    public NetWorth NetWorthAt(DateTime date) => new(
-        BalancesAt(date).Values.Sum(), assets.Sum(asset => asset.ValueAt(date)), loans.Sum(loan => loan.RemainingAt(date)));
+    /// <summary>The accounts' balances and the assets' values at the end of the day, less what is still owed on the loans.</summary>
+    public NetWorth NetWorthAt(DateTime date)
+    {
+        date = Cal.EndOfDay(date);
+        return new(BalancesAt(date).Values.Sum(), assets.Sum(asset => asset.ValueAt(date)), loans.Sum(loan => loan.RemainingAt(date)));
+    }
 
     /// <summary>The net worth at the end of each of the last <paramref name="months"/> months, the current one at <paramref name="now"/>.</summary>
     public IReadOnlyList<NetWorthPoint> NetWorthTrend(int months, DateTime now) =>
@@ -124,6 +132,7 @@ public sealed partial class Ledger
     {
         var alerts = new List<SmartAlert>();
         var month = Cal.MonthInterval(now);
+        var endOfToday = Cal.EndOfDay(now);
         var expenses = transactions.Where(item => item.CountsInTotals && item.Kind == TransactionKind.Expense).ToList();
 
         if (settings.Enabled.Contains(AlertKind.UnusualSpending))
@@ -133,7 +142,7 @@ public sealed partial class Ledger
             var year = new DateInterval(month.Start.AddYears(-1), month.Start);
             var averages = expenses.Where(item => year.Includes(item.Date)).GroupBy(item => item.CategoryId)
                 .Where(group => group.Count() >= 3).ToDictionary(group => group.Key, group => group.Average(item => item.Amount));
-            foreach (var item in expenses.Where(item => month.Includes(item.Date) && item.Date <= now))
+            foreach (var item in expenses.Where(item => month.Includes(item.Date) && item.Date <= endOfToday))
             {
                 if (!averages.TryGetValue(item.CategoryId, out var average) || item.Amount <= average * 3) continue;
                 alerts.Add(new SmartAlert("spesa-insolita-" + J.GuidText(item.Id), AlertKind.UnusualSpending,
@@ -146,7 +155,7 @@ public sealed partial class Ledger
         if (settings.Enabled.Contains(AlertKind.PossibleDuplicate))
         {
             // Two expenses of the last thirty days on the same account, same amount and same note, a day apart at most.
-            var recent = expenses.Where(item => item.Date > now.AddDays(-30) && item.Date <= now && item.RecurringRuleId is null)
+            var recent = expenses.Where(item => item.Date > now.AddDays(-30) && item.Date <= endOfToday && item.RecurringRuleId is null)
                 .OrderBy(item => item.Date).ToList();
             for (var i = 0; i < recent.Count; i++)
                 for (var j = i + 1; j < recent.Count && (recent[j].Date - recent[i].Date).TotalDays <= 1; j++)
@@ -162,7 +171,7 @@ public sealed partial class Ledger
 
         if (settings.Enabled.Contains(AlertKind.LowBalance))
         {
-            var balances = BalancesAt(now);
+            var balances = BalancesAt(endOfToday);
             foreach (var account in accounts)
             {
                 if (account.LowBalanceThreshold is not { } threshold || balances.GetValueOrDefault(account.Id) >= threshold) continue;

@@ -31,8 +31,8 @@ public sealed partial class Ledger
     }
 
     /// <summary>
-    /// Adds every occurrence that came due after each rule's cursor, up to <paramref name="now"/>,
-    /// and moves the cursor, so a second call adds nothing. A salary is not generated on a day of
+    /// Adds every occurrence that came due after each rule's cursor, through the day of
+    /// <paramref name="now"/>, and moves the cursor, so a second call adds nothing. A salary is not generated on a day of
     /// unemployment. Returns how many movements were added.
     /// </summary>
     public int GenerateRecurring(DateTime now)
@@ -41,7 +41,7 @@ public sealed partial class Ledger
         for (var index = 0; index < recurringRules.Count; index++)
         {
             var rule = recurringRules[index];
-            var due = rule.Occurrences(rule.LastGenerated, now);
+            var due = rule.Occurrences(rule.LastGenerated, Cal.EndOfDay(now));
             if (due.Count == 0) continue;
             foreach (var date in due)
             {

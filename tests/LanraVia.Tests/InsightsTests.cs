@@ -32,6 +32,42 @@ public class InsightsTests
     }
 
     [Fact]
+    public void LoanDeletedTakesItsInstallmentRuleAndTheMovementsStay()
+    {
+        var ledger = new Ledger();
+        var loan = new Loan { Name = "Mutuo", Principal = 1200, Months = 12, FirstPayment = new DateTime(2026, 1, 5, 12, 0, 0), CategoryId = "casa" };
+        ledger.SaveLoan(loan, createRecurring: true);
+        ledger.GenerateRecurring(Now);
+        ledger.DeleteLoan(loan.Id);
+        Assert.Empty(ledger.RecurringRules);
+        Assert.Equal(0, ledger.GenerateRecurring(Now.AddMonths(2)));
+        Assert.Equal(6, ledger.Transactions.Count);
+    }
+
+    [Fact]
+    public void LinkedInstallmentFollowsTheLoanOnEverySave()
+    {
+        var ledger = new Ledger();
+        var loan = new Loan { Name = "Auto", Principal = 1200, Months = 12, FirstPayment = new DateTime(2026, 1, 5, 12, 0, 0), CategoryId = "trasporti" };
+        ledger.SaveLoan(loan, createRecurring: true);
+        ledger.SaveLoan(ledger.Loans[0] with { Principal = 2400 }, createRecurring: false);
+        Assert.Equal(200, Assert.Single(ledger.RecurringRules).Amount);
+    }
+
+    [Fact]
+    public void WhatIsDatedTodayCountsBeforeNoon()
+    {
+        var history = Enumerable.Range(1, 3).Select(back => Expense(20, "ristoranti", Now.AddMonths(-back))).ToList();
+        var bill = Expense(300, "ristoranti", Now);
+        var house = new Asset(name: "Casa", valuations: [new Valuation(Now.AddMonths(-2), 50_000), new Valuation(Now, 52_000)]);
+        var ledger = new Ledger([.. history, bill], assets: [house]);
+        var morning = Now.AddHours(-2);
+        Assert.Equal(new NetWorth(-360, 52_000, 0), ledger.NetWorthAt(morning));
+        var alert = Assert.Single(ledger.Alerts(morning, new AlertSettings { Enabled = new HashSet<AlertKind> { AlertKind.UnusualSpending } }));
+        Assert.Equal([bill.Id], alert.TransactionIds);
+    }
+
+    [Fact]
     public void SubscriptionIsFoundMadeRecurringOrIgnored()
     {
         var months = Enumerable.Range(0, 4).Select(back => Expense(12.99m, "svago", Now.AddMonths(-back).AddDays(-3), "Netflix")).ToList();

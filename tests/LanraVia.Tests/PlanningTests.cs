@@ -29,6 +29,16 @@ public class PlanningTests
     }
 
     [Fact]
+    public void WhatIsDueTodayIsMadeBeforeNoonAndCountsInTheForecast()
+    {
+        var ledger = new Ledger(recurringRules: [Rent(new DateTime(2026, 3, 25, 12, 0, 0)) with { LastGenerated = new DateTime(2026, 4, 25, 12, 0, 0) }]);
+        var morning = new DateTime(2026, 5, 25, 10, 0, 0);
+        Assert.Equal(1, ledger.GenerateRecurring(morning));
+        var forecast = ledger.Forecast(morning, 3);
+        Assert.Equal((700m, 0m), (forecast.Actual.Expenses, forecast.UpcomingRecurring.Expenses));
+    }
+
+    [Fact]
     public void CategoryRulesApplyInOrderAndOnImport()
     {
         var ledger = new Ledger([Expense(30, "altre-uscite", note: "ESSELUNGA Milano"), Income(5, "altre-entrate", note: "Rimborso Esselunga"),

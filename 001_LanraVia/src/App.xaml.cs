@@ -62,9 +62,10 @@ public partial class App : Application
         Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/LanraVia;component/Styles.xaml", UriKind.Relative) });
         Infrastructure.TitleBar.Register();
 
+        // Started before the profiles, whose model notifies the alerts found at launch.
+        Notifier.Shared.Start(SettingsStore.Shared.GetBool("showsMenuBarExtra") ?? true);
         // Must be set before the tray handlers and ShowMainWindow, which dereference Profiles.
         Profiles = MakeProfiles(e.Args);
-        Notifier.Shared.Start(SettingsStore.Shared.GetBool("showsMenuBarExtra") ?? true);
         Notifier.Shared.OpenRequested += ShowMainWindow;
         Notifier.Shared.QuickAddRequested += ShowQuickAdd;
         Notifier.Shared.QuitRequested += Shutdown;

@@ -100,6 +100,8 @@ public sealed class TransactionEditorWindow : SheetWindow
     private readonly ContentControl what = new() { Focusable = false };
     private readonly VStack files = new() { Spacing = 6 };
     private readonly TextBlock error = Parts.ErrorLine();
+    // Converts the other currency's amount again; set by the currency row, if there is one.
+    private Action? convert;
 
     public TransactionEditorWindow(LedgerViewModel model, TransactionDraft start)
     {
@@ -127,7 +129,7 @@ public sealed class TransactionEditorWindow : SheetWindow
             mode,
             UI.FormRow(L.T("Importo (€)"), amount, 160),
             model.Allows(PaidFeature.MultiCurrency) ? Currency(amount) : null,
-            UI.FormRow(L.T("Data"), UI.Date(draft.Date, value => draft = draft with { Date = value }), 160),
+            UI.FormRow(L.T("Data"), UI.Date(draft.Date, value => { draft = draft with { Date = value }; convert?.Invoke(); }), 160),
             what,
             UI.FormRow(L.T("Nota"), note, 160),
         };
@@ -247,15 +249,20 @@ public sealed class TransactionEditorWindow : SheetWindow
         var row = UI.HStack(8, original, UI.Fill(rate)).Hidden(draft.Currency is null or "EUR");
         async void Convert()
         {
-            if (draft.Currency is not { } code || code == "EUR" || AmountParser.Parse(draft.OriginalAmountText) is not { } amount) return;
+            if (draft.Currency is not { } code || code == "EUR" || AmountParser.Parse(draft.OriginalAmountText) is null) return;
             rate.Text = L.T("Cerco il cambio…");
-            if (await model.ExchangeRateAsync(code, draft.Date) is { } value)
+            var date = draft.Date;
+            if (await model.ExchangeRateAsync(code, date) is { } value)
             {
+                // Lookups overlap while typing: the amount is the one held when the rate comes back,
+                // and a rate for another currency or day is left to the lookup that asked for those.
+                if ((code, date) != (draft.Currency, draft.Date) || AmountParser.Parse(draft.OriginalAmountText) is not { } amount) return;
                 euros.Text = Fmt.Editable(ExchangeRates.Euros(amount, value));
                 rate.Text = L.F("1 € = %@ %@", Fmt.Editable(value, 2, 4), code);
             }
             else rate.Text = L.T("Cambio non disponibile: scrivi l'importo in euro.");
         }
+        convert = Convert;
         original.TextChanged += (_, _) => { draft = draft with { OriginalAmountText = original.Text }; Convert(); };
         var picker = UI.Picker(new[] { "EUR" }.Concat(Currencies.Supported).Select(code => (code, code)), draft.Currency ?? "EUR", code =>
         {

@@ -33,7 +33,7 @@ public sealed partial class Ledger
     /// <summary>Removes the loan and its linked recurring movement; the installments already recorded stay.</summary>
     public void DeleteLoan(Guid id)
     {
-        recurringRules.RemoveAll(rule => loans.Any(loan => loan.Id == id && loan.RecurringRuleId == rule.Id));
+        if (loans.Find(loan => loan.Id == id)?.RecurringRuleId is { } ruleId) DeleteRecurringRule(ruleId);
         loans.RemoveAll(loan => loan.Id == id);
     }
 

@@ -32,8 +32,8 @@ public sealed partial class Ledger
 
     /// <summary>
     /// Adds every occurrence that came due after each rule's cursor, through the day of
-    /// <paramref name="now"/>, and moves the cursor, so a second call adds nothing. A salary is not generated on a day of
-    /// unemployment. Returns how many movements were added.
+    /// <paramref name="now"/>, and moves the cursor, so a second call adds nothing. A salary is not
+    /// generated on a day of unemployment. Returns how many movements were added.
     /// </summary>
     public int GenerateRecurring(DateTime now)
     {
@@ -206,7 +206,7 @@ public sealed partial class Ledger
         decimal upcomingIncome = 0, upcomingExpenses = 0;
         foreach (var rule in recurringRules.Where(rule => rule.TransferToAccountId is null))
         {
-            var due = rule.Occurrences(Cal.Max(tomorrow.AddTicks(-1), rule.LastGenerated ?? Cal.DistantPast), month.End.AddTicks(-1))
+            var due = rule.Occurrences(Cal.Max(Cal.EndOfDay(now), rule.LastGenerated ?? Cal.DistantPast), month.End.AddTicks(-1))
                 .Count(date => !Paused(rule, date));
             if (rule.Kind == TransactionKind.Income) upcomingIncome += due * rule.Amount;
             else upcomingExpenses += due * rule.Amount;

@@ -59,8 +59,8 @@ public sealed record Asset : IEquatable<Asset>
         ("valuations", J.Arr(Valuations, item => item.ToJson())));
 
     /// <summary>
-    /// The object initializer replaces the sorted list with the valuations in file order.
+    /// The valuations go through the constructor, so they are sorted by date whatever the file order.
     /// </summary>
     public static Asset FromJson(JsonObject json) => new(J.ReqId(json, "id"), J.ReqStr(json, "name"),
-        J.GetStr(json, "symbol") ?? "house") { Valuations = J.GetList(json, "valuations", Valuation.FromJson) };
+        J.GetStr(json, "symbol") ?? "house", J.GetList(json, "valuations", Valuation.FromJson));
 }

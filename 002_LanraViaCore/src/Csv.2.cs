@@ -46,7 +46,7 @@ public sealed record CsvImportOptions
     /// <summary>The first row holds column names.</summary>
     public bool HasHeader { get; init; } = true;
     /// <summary>The column holding the date.</summary>
-    public int? DateColumn { get; init; } = 1;
+    public int? DateColumn { get; init; } = 0;
     /// <summary>How the date components are ordered.</summary>
     public DateOrder DateOrder { get; init; } = DateOrder.Automatic;
     public AmountMode AmountMode { get; init; } = AmountMode.Signed;
@@ -57,7 +57,7 @@ public sealed record CsvImportOptions
     /// <summary>The column holding the expense amounts, for two-column files.</summary>
     public int? ExpenseColumn { get; init; }
     /// <summary>The column holding the note.</summary>
-    public int? DescriptionColumn { get; init; } = 5;
+    public int? DescriptionColumn { get; init; } = 4;
     /// <summary>The column holding the category name.</summary>
     public int? CategoryColumn { get; init; }
     /// <summary>The category given to expense rows.</summary>

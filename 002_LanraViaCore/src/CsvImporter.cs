@@ -211,14 +211,14 @@ public static class CsvImporter
     private static bool LooksLikeDate(string text)
     {
         // Only ASCII digits count, so "12/03/2024" looks like a date but "3 Mar 2024" does not.
-        var pieces = (text.Trim([' ', '\t']).Split(' ').FirstOrDefault() ?? "")
+        var pieces = (text.Trim([' ', '\t']).Split([' ', 'T']).FirstOrDefault() ?? "")
             .Split(DateSeparators, StringSplitOptions.RemoveEmptyEntries);
         return pieces.Length == 3 && pieces.All(piece => piece.Length > 0 && piece.All(char.IsAsciiDigit));
     }
 
     private static DateOrder GuessDateOrder(IEnumerable<string> samples)
     {
-        var some = samples.Select(sample => (sample.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "")
+        var some = samples.Select(sample => (sample.Split([' ', 'T'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "")
             .Split(DateSeparators, StringSplitOptions.RemoveEmptyEntries).Select(Int).OfType<int>().ToList())
             .Where(parts => parts.Count == 3).ToList();
         // A first part above 31 can only be a year; otherwise a middle part above 12 can only be a

@@ -54,7 +54,7 @@ public sealed record Loan
             // The last row, or any row whose principal would overshoot, takes the exact remaining
             // balance, so rounding drift in the installment never leaves a residue or a negative
             // balance.
-            if (n == Months || principal > remaining) principal = remaining;
+            if (n == Math.Max(Months, 1) || principal > remaining) principal = remaining;
             remaining -= principal;
             // The amount is rebuilt from the parts, so the final row may differ from Installment.
             rows.Add(new LoanPayment(n, date, principal + interest, interest, principal, remaining));

@@ -33,7 +33,7 @@ public sealed record SalaryReminder {
     /// configured hour, or after it)? No if salary is already there or
     /// unemployment is in progress.</summary>
     public bool IsDue(DateTime today, Ledger ledger) =>
-        IsEnabled && today.Day >= Day && !ledger.HasSalary(today) && !ledger.IsUnemployed(today);
+        IsEnabled && (today.Day > Day || today.Day == Day && today.Hour >= Hour) && !ledger.HasSalary(today) && !ledger.IsUnemployed(today);
 
     /// <summary>
     /// When should the next reminder notification fire — today if

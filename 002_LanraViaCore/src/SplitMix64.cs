@@ -19,9 +19,9 @@ internal sealed class SplitMix64
     /// <summary>Unbiased integer in [low, high] inclusive.</summary>
     public int Next(int low, int high)
     {
-        // Span is computed in ulong so the full int range fits: low = int.MinValue, high =
-        // int.MaxValue gives 2^32 without overflow. Requires high >= low.
-        ulong span = (ulong)(high - low) + 1;
+        // The difference is taken in long and the span in ulong, so the full int range fits: low =
+        // int.MinValue, high = int.MaxValue gives 2^32 without overflow. Requires high >= low.
+        ulong span = (ulong)((long)high - low) + 1;
         return low + (int)this.NextBelow(span);
     }
 

@@ -10,6 +10,9 @@ public class CsvTests
         var spesa = new Transaction { Kind = TransactionKind.Expense, Amount = 12.5m, Date = new DateTime(2026, 3, 2, 12, 0, 0), CategoryId = "spesa", Note = "Pane; latte" };
         var text = CsvExport.Make([spesa], TransactionCategory.Defaults, CultureInfo.GetCultureInfo("it-IT"));
         Assert.Equal("\uFEFFData;Tipo;Categoria;Importo;Nota\r\n2026-03-02;Uscita;Spesa alimentare;-12,50;\"Pane; latte\"\r\n", text);
+        // The import's default columns are those of the export.
+        var read = CsvImporter.Rows(Csv.Parse(text).Select(row => (IReadOnlyList<string>)row).ToList(), new CsvImportOptions(), TransactionCategory.Defaults);
+        Assert.Equal((spesa.Date, spesa.SignedAmount, spesa.Note), (read[0].Transaction.Date, read[0].Transaction.SignedAmount, read[0].Transaction.Note));
     }
 
     [Fact]
@@ -27,6 +30,10 @@ public class CsvTests
         Assert.Equal(4, read[2].Line);
         Assert.Null(read[2].Transaction);
         Assert.NotNull(read[2].Problem);
+
+        // Without a header, dates with a time part after a 'T' are still found and read year first.
+        IReadOnlyList<IReadOnlyList<string>> plain = [["2026-03-05T10:00:00", "Esselunga", "-12,50"]];
+        Assert.Equal(new DateTime(2026, 3, 5, 12, 0, 0), CsvImporter.Rows(plain, CsvImporter.SuggestOptions(plain), TransactionCategory.Defaults)[0].Transaction.Date);
     }
 
     [Fact]

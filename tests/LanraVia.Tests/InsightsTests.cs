@@ -22,6 +22,9 @@ public class InsightsTests
         ledger.AddValuation(52_000, house.Id, new DateTime(2026, 5, 1));
         // 600 paid from the main account, 600 still owed, the house at its latest value.
         Assert.Equal(new NetWorth(-600, 52_000, 600), ledger.NetWorthAt(Now));
+        // A file with the valuations out of date order still reads the latest as the current value.
+        var stored = J.Obj(("id", J.Id(house.Id)), ("name", J.Str("Casa")), ("valuations", J.Arr(ledger.Assets[0].Valuations.Reverse(), item => item.ToJson())));
+        Assert.Equal(52_000, Asset.FromJson(stored).CurrentValue);
         var trend = ledger.NetWorthTrend(3, Now);
         Assert.Equal([new DateTime(2026, 4, 30).AddDays(1).AddTicks(-1), new DateTime(2026, 5, 31).AddDays(1).AddTicks(-1), Now], trend.Select(point => point.Date));
         Assert.Equal(50_000 - 400 - 800, trend[0].Value.Total);

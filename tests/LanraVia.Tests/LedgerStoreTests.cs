@@ -24,6 +24,10 @@ public class LedgerStoreTests
         Assert.Equal(ledger.SavedSearches, loaded.SavedSearches);
         Assert.Equal(ledger.SharedEntries, loaded.SharedEntries);
         Assert.Equal(LedgerStore.Encode(ledger), LedgerStore.Encode(loaded));
+
+        // The demo data's generator takes the whole int range without wrapping to its minimum.
+        var rng = new SplitMix64(2026);
+        Assert.Contains(Enumerable.Range(0, 8).Select(_ => rng.Next(int.MinValue, int.MaxValue)), value => value != int.MinValue);
     }
 
     [Fact]

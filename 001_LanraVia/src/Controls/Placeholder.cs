@@ -24,6 +24,8 @@ public static partial class Placeholder
         box.Loaded += Attach;
         // Loaded does not fire again for a box that is already loaded, so attach immediately.
         if (box.IsLoaded) Attach(box, new RoutedEventArgs());
+        // An adorner already attached draws the new text only once it is redrawn.
+        Refresh(box, System.EventArgs.Empty);
 
         box.TextChanged -= Refresh;
         box.TextChanged += Refresh;

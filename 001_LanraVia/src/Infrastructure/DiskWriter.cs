@@ -70,7 +70,16 @@ public sealed class DiskWriter
             if (save.AttachmentStore is null) return;
             foreach (var attachment in save.Ledger.Transactions.SelectMany(item => item.Attachments))
             {
-                save.AttachmentStore.Commit(attachment.Id);
+                // A file that cannot be moved is logged and left pending, reported below with the
+                // other missing ones, and the rest are still committed.
+                try
+                {
+                    save.AttachmentStore.Commit(attachment.Id);
+                }
+                catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException)
+                {
+                    Core.Sentry.Log.Shared.Warning(Core.SentryCategory.Storage, "Un file allegato non è stato confermato: " + exception.Message, exception.ToString());
+                }
             }
 
             // After committing, every attachment the ledger references must exist. Any that do not

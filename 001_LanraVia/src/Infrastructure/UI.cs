@@ -628,9 +628,9 @@ public static class UI
         track.Children.Add(bar);
         // Bar width is the fraction of the track width, raised to `minimum` and capped at the
         // track width. For a 200-wide track, 0.25 gives 50. With a minimum of 6, a fraction of
-        // 0.001 gives 6 instead of 0.2. A fraction of 1.3 is clamped and gives 200. `fraction` is
-        // fixed when the bar is built; only the width is recomputed.
-        track.SizeChanged += (_, _) => bar.Width = Math.Min(track.ActualWidth, Math.Max(minimum, track.ActualWidth * Math.Clamp(fraction, 0, 1)));
+        // 0.001 gives 6 instead of 0.2, while a fraction of 0 gives 0. A fraction of 1.3 is clamped
+        // and gives 200. `fraction` is fixed when the bar is built; only the width is recomputed.
+        track.SizeChanged += (_, _) => bar.Width = fraction > 0 ? Math.Min(track.ActualWidth, Math.Max(minimum, track.ActualWidth * Math.Clamp(fraction, 0, 1))) : 0;
         return track;
     }
 }

@@ -629,10 +629,13 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     public string? DeleteAccount(string id)
     {
-        // Cleared through the field, without a refresh, because Change refreshes all readings when
-        // it succeeds; if the delete fails the selection is still cleared.
-        if (this.selectedAccountId == id) this.selectedAccountId = null;
-        return this.Change(item => item.DeleteAccount(id));
+        // Cleared through the field inside the edit, without a refresh, because Change refreshes all
+        // readings when it succeeds; if the delete fails the selection stays.
+        return this.Change(item =>
+        {
+            item.DeleteAccount(id);
+            if (this.selectedAccountId == id) this.selectedAccountId = null;
+        });
     }
 
     // ---- recurring ----

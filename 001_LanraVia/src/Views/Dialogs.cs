@@ -23,6 +23,8 @@ namespace LanraVia.Views;
 /// </summary>
 public class SheetWindow : Window
 {
+    private Button[] actions = [];
+
     /// <summary>
     /// Every sheet is 440 wide and grows only in height to fit its content, with the title bar
     /// styling applied once the window handle exists.
@@ -40,13 +42,13 @@ public class SheetWindow : Window
         SetResourceReference(ForegroundProperty, "TextBrush");
         FontSize = 14;
         SourceInitialized += (_, _) => TitleBar.Apply(this);
-        // Return closes the sheet, so a settings dialog closes on Return
-        // rather than being cancelled.
+        // Return closes a sheet without a default button, so a settings dialog closes on Return
+        // rather than being cancelled; where there is one, Return is left to it.
         PreviewKeyDown += (_, e) =>
         {
             // Only Return is handled here; every other key reaches the focused control, and Escape
             // is left to any button marked IsCancel.
-            if (e.Key != Key.Return) return;
+            if (e.Key != Key.Return || actions.Any(button => button.IsDefault)) return;
             Close();
             e.Handled = true;
         };
@@ -75,6 +77,7 @@ public class SheetWindow : Window
             if (Equals(button.Style, UI.Style("PrimaryButton")))
                 button.IsDefault = true;
         }
+        actions = buttons;
 
         Border footer = new()
         {

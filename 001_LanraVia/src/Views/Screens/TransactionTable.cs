@@ -21,6 +21,7 @@ public sealed class TransactionTable : DataGrid
     private readonly LedgerViewModel model;
     private readonly DataGridTemplateColumn dateColumn;
     private readonly DataGridTemplateColumn accountColumn;
+    private bool datesShowYear;
 
     public TransactionTable(LedgerViewModel model, Action<IReadOnlyList<Guid>>? delete)
     {
@@ -136,10 +137,11 @@ public sealed class TransactionTable : DataGrid
     public void Show(IEnumerable<Transaction> transactions, bool showsAccount, bool showsYear = false)
     {
         accountColumn.Visibility = showsAccount ? Visibility.Visible : Visibility.Collapsed;
-        // The width is only reassigned when it differs, so a refresh with the same year setting
-        // keeps a width the user dragged; 76 fits day and month, 104 adds the year.
-        if (dateColumn.Width.Value != (showsYear ? 104 : 76))
+        // The width is only reassigned when the year setting changes, so a refresh with the same
+        // setting keeps a width the user dragged; 76 fits day and month, 104 adds the year.
+        if (datesShowYear != showsYear)
             dateColumn.Width = new DataGridLength(showsYear ? 104 : 76);
+        datesShowYear = showsYear;
         HashSet<Guid> selected = Selected.ToHashSet();
         // Sort descriptions and selection are captured before ItemsSource is replaced, because
         // assigning a new source resets both; the sorts are then re-added to the new view and the

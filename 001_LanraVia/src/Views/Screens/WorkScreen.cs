@@ -16,7 +16,7 @@ public sealed class WorkScreen(LedgerViewModel model, MainWindow main) : Scrolli
     protected override UIElement Build() => Parts.Page(
         ReminderSection(),
         UnemploymentSection(),
-        Ledger.UnemploymentPeriods.Any() ? HistorySection() : null
+        Ledger.UnemploymentPeriods.Any(p => !p.IsCurrent) ? HistorySection() : null
     );
 
     // MARK: Promemoria dello stipendio

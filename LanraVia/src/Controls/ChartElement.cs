@@ -38,8 +38,8 @@ public abstract class ChartElement : FrameworkElement
 
     private void Window_Deactivated(object? sender, EventArgs e) => ShowTip(null, default);
 
-    /// <summary>A nice round step so the ticks read <c>4h 15m · 4h 30m</c> rather than
-    /// <c>4h 17m 13s</c>.</summary>
+    /// <summary>A nice round step so the ticks read <c>0 · 5 · 10 · 15 · 20</c> rather than
+    /// <c>0 · 4.25 · 8.5</c>.</summary>
     public static List<double> Ticks(double max, int desired = 4)
     {
         // A max of zero or less (an empty chart) still gets a nonzero range, and Log10 is never

@@ -32,7 +32,7 @@ public sealed class ColumnChart : ChartElement
         var secondary = Resource("SecondaryTextBrush");
         var grid = GridLine();
         var ticks = Ticks(Groups.Max(group => Math.Max(group.First, group.Second)), 4);
-        var labels = ticks.Select(tick => Text(AxisLabel(tick), 12, secondary, false)).ToList();
+        var labels = ticks.Select(tick => Text(AxisLabel(tick), LabelSize, secondary, false)).ToList();
         // The axis width follows the widest tick label plus 10, so PlotWidth and CenterOf are only
         // correct after a render.
         axisWidth = labels.Max(label => label.Width) + 10;
@@ -76,7 +76,7 @@ public sealed class ColumnChart : ChartElement
             // after the first.
             Column(context, SecondFill, left + bar - gap, gap, project(second), bottom);
             context.Pop();
-            var title = Text(label, 12, secondary, false);
+            var title = Text(label, LabelSize, secondary, false);
             context.DrawText(title, new Point(index * slot + (slot - title.Width) / 2, bottom + 5));
         }
     }

@@ -23,8 +23,8 @@ public sealed class HorizontalBarChart : ChartElement
     protected override void OnRender(DrawingContext context)
     {
         if (Bars.Count == 0) return;
-        var text = (Brush)Resource("TextBrush");
-        var secondary = (Brush)Resource("SecondaryTextBrush");
+        var text = Resource("TextBrush");
+        var secondary = Resource("SecondaryTextBrush");
         var grid = GridLine();
 
         var labels = Bars.Select(bar => Text(bar.Label, 14, text)).ToList();
@@ -43,9 +43,8 @@ public sealed class HorizontalBarChart : ChartElement
 
         // Transparent band marks hover per row regardless of which part of the bar is beneath the pointer.
         context.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, Bars.Count * RowHeight));
-        var hit = hovered;
-        if (hit.HasValue)
-            context.DrawRoundedRectangle((Brush)Resource("HoverBrush"), null, new Rect(-4, hit.Value * RowHeight, ActualWidth + 4, RowHeight), 4, 4);
+        if (hovered.HasValue)
+            context.DrawRoundedRectangle(Resource("HoverBrush"), null, new Rect(-4, hovered.Value * RowHeight, ActualWidth + 4, RowHeight), 4, 4);
 
         foreach (var tick in ticks)
         {
@@ -54,7 +53,7 @@ public sealed class HorizontalBarChart : ChartElement
             var x = System.Math.Round(left + (domain <= 0 ? 0 : tick / domain * width)) + 0.5;
             context.DrawLine(grid, new Point(x, 0), new Point(x, Bars.Count * RowHeight));
             // Units baked in so the values read as complete figures.
-            var axisLabel = Text(LanraVia.Core.Fmt.CurrencyWhole((decimal)tick), 12, secondary);
+            var axisLabel = Text(LanraVia.Core.Fmt.CurrencyWhole((decimal)tick), LabelSize, secondary);
             // The label is clamped so the rightmost tick's text stays inside the control.
             context.DrawText(axisLabel, new Point(System.Math.Min(x + 2, ActualWidth - axisLabel.Width), Bars.Count * RowHeight + 6));
         }
@@ -74,7 +73,7 @@ public sealed class HorizontalBarChart : ChartElement
             var barRight = System.Math.Max(left + (domain <= 0 ? 0 : bar.Value / domain * width), left + 2);
             context.DrawGeometry(bar.Brush, null, Bar(new Rect(left, middle - BarHeight / 2, barRight - left, BarHeight), 4, true));
 
-            var value = Text(bar.Display, 12, secondary);
+            var value = Text(bar.Display, LabelSize, secondary);
             context.DrawText(value, new Point(barRight + 6, middle - value.Height / 2));
         }
     }

@@ -56,7 +56,7 @@ public sealed class LineChart : ChartElement
         if (allValues.Count == 0) return;
 
         var ticks = RangeTicks(allValues.Min(), allValues.Max());
-        var labels = ticks.Select(tick => Text(AxisLabel(tick), 12, secondary)).ToList();
+        var labels = ticks.Select(tick => Text(AxisLabel(tick), LabelSize, secondary)).ToList();
         var plotWidth = Math.Max(10, ActualWidth - labels.Max(label => label.Width) - 10);
         // Stored for the tooltip; the taller margin leaves room for the annotation.
         var top = plotTop = LastAnnotation == null ? 8.0 : 24.0;
@@ -80,7 +80,7 @@ public sealed class LineChart : ChartElement
         }
         for (var index = 0; index < count; index++)
         {
-            var label = Text(Labels[index], 12, secondary);
+            var label = Text(Labels[index], LabelSize, secondary);
             context.DrawText(label, new Point(XFor(index) - label.Width / 2, bottom + 5));
         }
         // A hover index can outlive a shorter Labels list.
@@ -134,7 +134,7 @@ public sealed class LineChart : ChartElement
         {
             var lastIndex = Math.Min(primary.Count, count) - 1;
             var lastX = XFor(lastIndex);
-            var label = Text(annotation, 12, Resource("TextBrush"), bold: true);
+            var label = Text(annotation, LabelSize, Resource("TextBrush"), bold: true);
             // The outer Max keeps the clamp bounds ordered when the label is wider than the plot.
             var labelX = Math.Clamp(lastX - label.Width / 2, 0, Math.Max(0, plotWidth - label.Width));
             context.DrawText(label, new Point(labelX, YFor(primary[lastIndex]) - label.Height - 6));

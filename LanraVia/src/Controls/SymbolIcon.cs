@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using LanraVia.Infrastructure;
-using Instruments = LanraVia.Infrastructure.Icons;
 
 namespace LanraVia.Controls;
 
@@ -37,7 +36,7 @@ public class SymbolIcon : TextBlock
     private void Update()
     {
         // Text and font come from the same glyph so they always change together.
-        var glyph = Instruments.For(Symbol);
+        var glyph = Icons.For(Symbol);
         Text = glyph.Text;
         FontFamily = glyph.Font;
     }

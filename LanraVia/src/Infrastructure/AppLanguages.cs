@@ -85,7 +85,7 @@ public static class AppLanguages
         if (path == null) return;
         // The new process is started before shutdown so the app does not end without a running
         // copy.
-        Process.Start(new ProcessStartInfo(path, "--riavvio") { UseShellExecute = false });
+        Process.Start(new ProcessStartInfo(path, App.RelaunchArgument) { UseShellExecute = false });
         Application.Current.Shutdown();
     }
 }

@@ -102,8 +102,7 @@ public static class Theme
         {
             OverrideFluent(resources, palette);
         }
-        var accent = palette.Accent;
-        UseAccent(resources, accent);
+        UseAccent(resources, palette.Accent);
         // The caption follows the sidebar so the title area blends with it.
         CaptionColor = palette.Sidebar;
 

@@ -173,7 +173,7 @@ public static class UI
             Style = Style(style),
             Content = symbol == null
                 ? text
-                : (object)HStack(6, Icon(symbol, 12), new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }),
+                : HStack(6, Icon(symbol, 12), new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }),
         };
         // The automation name comes from the text because, with a symbol, the content is a panel
         // rather than a string.

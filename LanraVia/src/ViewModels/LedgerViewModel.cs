@@ -278,7 +278,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     {
         var today = this.now();
         var date = Cal.StartOfMonth(today) == this.SelectedMonth ? today : this.SelectedMonth;
-        var accountId = this.ShowsAccounts ? this.SelectedAccountId ?? "principale" : "principale";
+        var accountId = this.ShowsAccounts ? this.SelectedAccountId ?? Account.MainId : Account.MainId;
         if (kind is NewTransactionKind.Expense or NewTransactionKind.Income)
         {
             var transactionKind = kind == NewTransactionKind.Income ? TransactionKind.Income : TransactionKind.Expense;
@@ -292,7 +292,7 @@ public sealed partial class LedgerViewModel : ObservableObject
         }
         else
         {
-            next = new TransactionDraft(date, "giroconto", TransactionKind.Expense, accountId)
+            next = new TransactionDraft(date, TransactionCategory.TransferId, TransactionKind.Expense, accountId)
             {
                 TransferToAccountId = this.ledger.Accounts.FirstOrDefault(account => account.Id != accountId)?.Id,
             };
@@ -689,7 +689,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     public List<Transaction> PrepareImport(IEnumerable<Transaction> transactions, string accountId) =>
         transactions.Select(transaction =>
             (this.Allows(PaidFeature.CategoryRules) ? this.ledger.Categorized(transaction) : transaction)
-                with { AccountId = this.ShowsAccounts ? accountId : "principale" }).ToList();
+                with { AccountId = this.ShowsAccounts ? accountId : Account.MainId }).ToList();
 
     // ---- forecast ----
 
@@ -743,7 +743,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     /// <summary>Opens the editor on a salary, copied from the last one when there is one.</summary>
     public void StartSalaryEntry()
     {
-        var next = new TransactionDraft(this.now(), "stipendio", TransactionKind.Income, "principale");
+        var next = new TransactionDraft(this.now(), TransactionCategory.SalaryId, TransactionKind.Income, Account.MainId);
         if (this.ledger.LastSalary is { } last)
             next = next with { AmountText = new TransactionDraft(last).AmountText, Note = last.Note, AccountId = last.AccountId };
         else
@@ -866,7 +866,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     /// <summary>Registers a transaction from the quick-add bar, dated now.</summary>
     public string? QuickAdd(TransactionKind kind, string? amountText, string categoryId, string? note)
     {
-        var accountId = this.ShowsAccounts ? this.SelectedAccountId ?? "principale" : "principale";
+        var accountId = this.ShowsAccounts ? this.SelectedAccountId ?? Account.MainId : Account.MainId;
         var quick = new TransactionDraft(this.now(), categoryId, kind, accountId)
         {
             AmountText = amountText,

@@ -127,11 +127,11 @@ public sealed class TransactionEditorWindow : SheetWindow
         var rows = new List<UIElement?>
         {
             mode,
-            UI.FormRow(L.T("Importo (€)"), amount, 160),
+            UI.FormRow(L.T("Importo (€)"), amount, Parts.LabelWidth),
             model.Allows(PaidFeature.MultiCurrency) ? Currency(amount) : null,
-            UI.FormRow(L.T("Data"), UI.Date(draft.Date, value => { draft = draft with { Date = value }; convert?.Invoke(); }), 160),
+            UI.FormRow(L.T("Data"), UI.Date(draft.Date, value => { draft = draft with { Date = value }; convert?.Invoke(); }), Parts.LabelWidth),
             what,
-            UI.FormRow(L.T("Nota"), note, 160),
+            UI.FormRow(L.T("Nota"), note, Parts.LabelWidth),
         };
 
         // Repeating makes a recurring movement of a new one.
@@ -141,12 +141,12 @@ public sealed class TransactionEditorWindow : SheetWindow
             {
                 (-1, L.T("Mai")), ((int)Frequency.Weekly, L.T("Ogni settimana")), ((int)Frequency.Monthly, L.T("Ogni mese")),
                 ((int)Frequency.Quarterly, L.T("Ogni tre mesi")), ((int)Frequency.Yearly, L.T("Ogni anno")),
-            }, -1, value => frequency = value < 0 ? null : (Frequency)value), 160));
+            }, -1, value => frequency = value < 0 ? null : (Frequency)value), Parts.LabelWidth));
 
         if (model.CanAttachFiles)
         {
             RebuildFiles();
-            rows.Add(UI.FormRow(L.T("Allegati"), UI.VStack(6, files, UI.Button(L.T("Allega file…"), AttachFiles, "DialogButton", "paperclip")), 160));
+            rows.Add(UI.FormRow(L.T("Allegati"), UI.VStack(6, files, UI.Button(L.T("Allega file…"), AttachFiles, "DialogButton", "paperclip")), Parts.LabelWidth));
         }
         rows.Add(error);
         RebuildWhat();
@@ -207,18 +207,18 @@ public sealed class TransactionEditorWindow : SheetWindow
                 if (draft.TransferToAccountId == id)
                     draft = draft with { TransferToAccountId = accounts.FirstOrDefault(account => account.Id != id)?.Id };
                 Dispatcher.BeginInvoke(RebuildWhat);
-            }), 160));
+            }), Parts.LabelWidth));
             stack.Children.Add(UI.FormRow(L.T("Verso"), UI.AccountPicker(accounts.Where(account => account.Id != draft.AccountId),
-                draft.TransferToAccountId, id => draft = draft with { TransferToAccountId = id }), 160));
+                draft.TransferToAccountId, id => draft = draft with { TransferToAccountId = id }), Parts.LabelWidth));
         }
         else
         {
             stack.Children.Add(UI.FormRow(L.T("Categoria"), UI.CategoryPicker(model.Ledger.CategoriesFor(draft.Kind), draft.CategoryId,
-                id => draft = draft with { CategoryId = id }), 160));
+                id => draft = draft with { CategoryId = id }), Parts.LabelWidth));
             if (model.ShowsAccounts)
-                stack.Children.Add(UI.FormRow(L.T("Conto"), UI.AccountPicker(accounts, draft.AccountId, id => draft = draft with { AccountId = id }), 160));
+                stack.Children.Add(UI.FormRow(L.T("Conto"), UI.AccountPicker(accounts, draft.AccountId, id => draft = draft with { AccountId = id }), Parts.LabelWidth));
             if (draft.Kind == TransactionKind.Expense && model.Allows(PaidFeature.SharedExpenses) && model.Ledger.People.Count > 0)
-                stack.Children.Add(UI.FormRow(L.T("Divisa con"), Shares(), 160));
+                stack.Children.Add(UI.FormRow(L.T("Divisa con"), Shares(), Parts.LabelWidth));
         }
         what.Content = stack;
     }
@@ -270,7 +270,7 @@ public sealed class TransactionEditorWindow : SheetWindow
             row.Hidden(code == "EUR");
             Convert();
         }, 100);
-        return UI.FormRow(L.T("Valuta"), UI.VStack(6, picker, row), 160);
+        return UI.FormRow(L.T("Valuta"), UI.VStack(6, picker, row), Parts.LabelWidth);
     }
 
     private void AttachFiles()

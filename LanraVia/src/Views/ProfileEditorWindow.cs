@@ -52,12 +52,12 @@ public sealed class ProfileEditorWindow : SheetWindow
         });
         picker.HorizontalAlignment = HorizontalAlignment.Stretch;
         UI.AutomationName(picker, L.T("Gestisci le finanze di"));
-        firstNameRow = UI.FormRow(L.T("Nome"), firstName, labelWidth: 160);
-        lastNameRow = UI.FormRow(L.T("Cognome"), lastName, labelWidth: 160);
+        firstNameRow = UI.FormRow(L.T("Nome"), firstName, labelWidth: Screens.Parts.LabelWidth);
+        lastNameRow = UI.FormRow(L.T("Cognome"), lastName, labelWidth: Screens.Parts.LabelWidth);
 
         var stack = UI.VStack(8,
             Screens.Parts.Section(null, null,
-                UI.FormRow(L.T("Gestisci le finanze di"), picker, labelWidth: 160),
+                UI.FormRow(L.T("Gestisci le finanze di"), picker, labelWidth: Screens.Parts.LabelWidth),
                 firstNameRow,
                 lastNameRow,
                 error),

@@ -183,6 +183,6 @@ public sealed class QuickAddWindow : Window
         }
         amount.Focus();
         // The result line grew the window; keep the bottom edge where the tray is.
-        Dispatcher.BeginInvoke((Func<double>)(() => Top = SystemParameters.WorkArea.Bottom - ActualHeight - 12), System.Windows.Threading.DispatcherPriority.Loaded);
+        Dispatcher.BeginInvoke(() => Top = SystemParameters.WorkArea.Bottom - ActualHeight - 12, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 }

@@ -599,7 +599,7 @@ public sealed class SettingsWindow : Window
             Setting("clock", L.T("Ultimo backup"), lastText, UI.Button(L.T("Esegui un backup ora"), model.BackupNow, "DialogButton")),
             Setting("folder", L.T("Cartella"), folderButtons, picker),
             model.BackupError is { } problem ? Notice(problem, Tints.Red, "exclamationmark.triangle") : null,
-            Footnote(L.F("LanraVia fa un backup al giorno di movimenti e allegati e tiene gli ultimi %lld. Scegli una cartella su OneDrive o su un disco esterno per averli anche fuori da questo computer.", 10)));
+            Footnote(L.F("LanraVia fa un backup al giorno di movimenti e allegati e tiene gli ultimi %lld. Scegli una cartella su OneDrive o su un disco esterno per averli anche fuori da questo computer.", BackupStore.Kept)));
 
         FrameworkElement? availableSection = null;
         if (Backups.Count > 0)
@@ -716,11 +716,11 @@ public sealed class SettingsWindow : Window
     private static Grid MiniWindow(AppTheme theme)
     {
         var colors = Theme.Swatch(theme);
-        var sea = new SolidColorBrush(colors.Text);
+        var textBrush = new SolidColorBrush(colors.Text);
         var page = new Border { Background = new SolidColorBrush(colors.Card), CornerRadius = new CornerRadius(4), Margin = new Thickness(10), Padding = new Thickness(8) };
         page.Child = UI.VStack(5,
-            new Border { Width = 34, Height = 4, CornerRadius = new CornerRadius(2), Background = sea, HorizontalAlignment = HorizontalAlignment.Left },
-            new Border { Width = 22, Height = 4, CornerRadius = new CornerRadius(2), Background = sea, Opacity = 0.45, HorizontalAlignment = HorizontalAlignment.Left },
+            new Border { Width = 34, Height = 4, CornerRadius = new CornerRadius(2), Background = textBrush, HorizontalAlignment = HorizontalAlignment.Left },
+            new Border { Width = 22, Height = 4, CornerRadius = new CornerRadius(2), Background = textBrush, Opacity = 0.45, HorizontalAlignment = HorizontalAlignment.Left },
             new StackPanel
             {
                 Orientation = Orientation.Horizontal,
@@ -903,7 +903,7 @@ public sealed class SettingsWindow : Window
             Row("key", L.T("Chiave di licenza"), L.T("L'attivazione usa internet una volta sola, per occupare una postazione della licenza. Poi LanraVia funziona anche offline."), null),
             box,
             UI.HStack(8, UI.Button(L.T("Incolla"), () => box.Text = WinClipboard.ContainsText() ? WinClipboard.GetText() : box.Text, "DialogButton"), UI.Spacer(), activate)), padding: 16);
-        return Group(L.T("Inserisci una licenza"), card, Leading(UI.Link(L.T("Chiedi informazioni"), () => Dialogs.OpenUrl("mailto:info@vendor.example?subject=LanraVia%20Pro%20e%20Avanzato%3A%20informazioni"))));
+        return Group(L.T("Inserisci una licenza"), card, Leading(UI.Link(L.T("Chiedi informazioni"), () => Dialogs.OpenUrl(Dialogs.InfoMail))));
     }
 
     private Card ManualActivationCard()

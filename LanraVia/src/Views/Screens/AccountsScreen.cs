@@ -91,8 +91,8 @@ public sealed class AccountEditorWindow : SheetWindow
         // threshold box stays empty and saving passes null.
         var fields = Parts.Section(null, L.T("Il saldo del conto prima del primo movimento registrato qui. Per una carta di " +
             "credito con un debito, scrivilo con il meno."),
-            FormRow(L.T("Nome"), name, 160), FormRow(L.T("Saldo iniziale (€)"), opening, 160),
-            model.Allows(PaidFeature.SmartAlerts) ? FormRow(L.T("Avvisami se il saldo scende sotto (€)"), threshold, 160) : null,
+            FormRow(L.T("Nome"), name, Parts.LabelWidth), FormRow(L.T("Saldo iniziale (€)"), opening, Parts.LabelWidth),
+            model.Allows(PaidFeature.SmartAlerts) ? FormRow(L.T("Avvisami se il saldo scende sotto (€)"), threshold, Parts.LabelWidth) : null,
             error);
         var body = VStack(20, fields, Parts.Block(Parts.SectionHeader(L.T("Simbolo")),
             Card(Parts.SymbolGrid(Account.SymbolChoices, symbol, choice => symbol = choice, columns: 9), 16)));

@@ -9,7 +9,7 @@ using Infrastructure;
 using ViewModels;
 
 /// <summary>
-/// <c>BudgetsView</c>. Chiave del ledger: <c>categoria</c>, valore = importo mensile editabile nella cella,
+/// Budget per categoria. Chiave del ledger: <c>categoria</c>, valore = importo mensile editabile nella cella,
 /// salvato da <c>SetBudget</c>, che restituisce il motivo se il testo non è accettato.
 /// </summary>
 public sealed class BudgetScreen(LedgerViewModel model, MainWindow main) : ScrollingScreen(model, main)

@@ -8,7 +8,7 @@ using Infrastructure;
 using ViewModels;
 
 /// <summary>
-/// <c>CategoriesView</c>: conteggio movimenti per categoria (chiave = id), una sezione per tipo, ogni categoria nel suo
+/// Categorie: conteggio movimenti per categoria (chiave = id), una sezione per tipo, ogni categoria nel suo
 /// simbolo. Le predefinite non si toccano e il pulsante cede il posto a uno spazio alla larghezza del trio.
 /// </summary>
 public sealed class CategoriesScreen(LedgerViewModel model, MainWindow main) : ScrollingScreen(model, main)

@@ -8,7 +8,7 @@ using Infrastructure;
 using ViewModels;
 
 /// <summary>
-/// <c>CategoryEditor</c>: creazione e modifica assieme, il simbolo scelto dalla tavolozza, il tipo in creazione soltanto.
+/// Editor di una categoria: creazione e modifica assieme, il simbolo scelto dalla tavolozza, il tipo in creazione soltanto.
 /// Il nome prende il fuoco all'apertura.
 /// </summary>
 public sealed class CategoryEditorWindow : SheetWindow

@@ -119,8 +119,8 @@ public sealed class ChartsScreen : ScrollingScreen {
         // for its slices, so a category's color matches across both charts.
         var chart = new HorizontalBarChart {
             Bars = totals.Select((item, rank) =>
-                ((string, double, Brush?, string?))(item.Category.Name, (double)item.Total,
-                    (Brush?)BarBrush(rank, totals.Count), (string?)AmountAndShare(item.Total, item.Share))).ToList()
+                (item.Category.Name, (double)item.Total,
+                    BarBrush(rank, totals.Count), AmountAndShare(item.Total, item.Share))).ToList()
         };
         // The whole chart is exposed as a single named element listing every category with amount
         // and share, since the bars themselves carry no accessible names.
@@ -321,11 +321,11 @@ public sealed class ChartsScreen : ScrollingScreen {
     }
 
     /// One tooltip line: a colored dash (transparent when there is no color), the tabular amount, then the label.
-    internal static HStack SwatchLine(Brush? key, string label, decimal value) {
+    internal static HStack SwatchLine(Brush? brush, string label, decimal value) {
         // Tabular digits keep amounts on consecutive tooltip lines the same width.
         var amount = UI.Amount(Fmt.Currency(value), size: 14);
         return UI.HStack(6, new Border {
-                    Width = 10, Height = 2, CornerRadius = new CornerRadius(1), Background = key ?? Brushes.Transparent
+                    Width = 10, Height = 2, CornerRadius = new CornerRadius(1), Background = brush ?? Brushes.Transparent
                 }, amount, UI.Caption(label));
     }
 }

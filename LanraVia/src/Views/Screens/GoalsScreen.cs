@@ -155,9 +155,9 @@ public sealed class ContributionWindow : SheetWindow
 
         var form = Parts.Section(null, null,
             mode,
-            FormRow(L.T("Importo (€)"), amount, labelWidth: 160),
-            FormRow(L.T("Data"), Date(date, value => date = value), labelWidth: 160),
-            FormRow(L.T("Nota"), note, labelWidth: 160),
+            FormRow(L.T("Importo (€)"), amount, labelWidth: Parts.LabelWidth),
+            FormRow(L.T("Data"), Date(date, value => date = value), labelWidth: Parts.LabelWidth),
+            FormRow(L.T("Nota"), note, labelWidth: Parts.LabelWidth),
             error);
 
         SetBody(form, Button(L.T("Annulla"), Close), confirm);
@@ -187,12 +187,12 @@ public sealed class GoalEditorWindow : SheetWindow
         AutomationName(name, L.T("Nome"));
         var target = Field(goal is null ? "" : Fmt.Editable(goal.Target, 0, 2), L.T("0,00"), null, true);
         AutomationName(target, L.T("Cifra da raggiungere (€)"));
-        var date = FormRow(L.T("Scadenza"), Date(deadline, value => deadline = Cal.Midday(value)), 160).Hidden(!hasDeadline);
+        var date = FormRow(L.T("Scadenza"), Date(deadline, value => deadline = Cal.Midday(value)), Parts.LabelWidth).Hidden(!hasDeadline);
         var error = Parts.ErrorLine();
 
         var section = Parts.Section(null, null,
-            FormRow(L.T("Nome"), name, 160),
-            FormRow(L.T("Cifra da raggiungere (€)"), target, 160),
+            FormRow(L.T("Nome"), name, Parts.LabelWidth),
+            FormRow(L.T("Cifra da raggiungere (€)"), target, Parts.LabelWidth),
             Toggle(L.T("Entro una data"), hasDeadline, value => date.Hidden(!(hasDeadline = value))),
             date,
             error);

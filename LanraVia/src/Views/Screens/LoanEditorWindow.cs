@@ -14,7 +14,7 @@ namespace LanraVia.Views.Screens;
 /// </summary>
 public sealed class LoanEditorWindow : SheetWindow
 {
-    private const double LabelWidth = 160;
+    private const double LabelWidth = Parts.LabelWidth;
 
     public LoanEditorWindow(LedgerViewModel model, Loan? existing)
     {

@@ -51,7 +51,7 @@ public static class Parts
                   {
                       Symbol = category?.Symbol ?? "questionmark.circle",
                       Tint = category is null ? Brushes.Gray
-                                              : Theme.KindBrush(category.Kind, category.Id == "giroconto"),
+                                              : Theme.KindBrush(category.Kind, category.Id == TransactionCategory.TransferId),
                       Size = size,
                   },
                   UI.Text(category?.Name ?? L.T("Senza categoria")));

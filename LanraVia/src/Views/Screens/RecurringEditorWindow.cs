@@ -37,17 +37,17 @@ public sealed partial class RecurringEditorWindow
             (Frequency.Weekly, L.T("Ogni settimana")), (Frequency.Monthly, L.T("Ogni mese")),
             (Frequency.Quarterly, L.T("Ogni tre mesi")), (Frequency.Yearly, L.T("Ogni anno")),
         }, frequency, value => frequency = value);
-        var endRow = FormRow(L.T("Fine"), Date(end, value => end = Cal.Midday(value)), 160).Hidden(!hasEnd);
+        var endRow = FormRow(L.T("Fine"), Date(end, value => end = Cal.Midday(value)), Parts.LabelWidth).Hidden(!hasEnd);
         var error = Parts.ErrorLine();
         RebuildWhat();
 
         var section = Parts.Section(null, null,
             mode,
-            FormRow(L.T("Importo (€)"), amount, 160),
+            FormRow(L.T("Importo (€)"), amount, Parts.LabelWidth),
             what,
-            FormRow(L.T("Nota"), note, 160),
-            FormRow(L.T("Ripeti"), repeat, 160),
-            FormRow(L.T("Dal"), Date(start, value => start = Cal.Midday(value)), 160),
+            FormRow(L.T("Nota"), note, Parts.LabelWidth),
+            FormRow(L.T("Ripeti"), repeat, Parts.LabelWidth),
+            FormRow(L.T("Dal"), Date(start, value => start = Cal.Midday(value)), Parts.LabelWidth),
             Toggle(L.T("Ha una data di fine"), hasEnd, value => endRow.Hidden(!(hasEnd = value))),
             endRow,
             error);

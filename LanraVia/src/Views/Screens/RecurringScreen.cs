@@ -132,15 +132,15 @@ public sealed partial class RecurringEditorWindow : SheetWindow
                     // Deferred so the Verso picker, which excludes the source, is rebuilt after
                     // the current selection change finishes rather than during it.
                     Dispatcher.BeginInvoke(RebuildWhat);
-                }), 160));
+                }), Parts.LabelWidth));
             stack.Children.Add(FormRow(L.T("Verso"),
-                AccountPicker(model.Ledger.Accounts.Where(account => account.Id != accountId), transferTo!, id => transferTo = id), 160));
+                AccountPicker(model.Ledger.Accounts.Where(account => account.Id != accountId), transferTo!, id => transferTo = id), Parts.LabelWidth));
         }
         else
         {
-            stack.Children.Add(FormRow(L.T("Categoria"), CategoryPicker(model.Ledger.CategoriesFor(kind), categoryId, id => categoryId = id), 160));
+            stack.Children.Add(FormRow(L.T("Categoria"), CategoryPicker(model.Ledger.CategoriesFor(kind), categoryId, id => categoryId = id), Parts.LabelWidth));
             if (model.ShowsAccounts)
-                stack.Children.Add(FormRow(L.T("Conto"), AccountPicker(model.Ledger.Accounts, accountId, id => accountId = id), 160));
+                stack.Children.Add(FormRow(L.T("Conto"), AccountPicker(model.Ledger.Accounts, accountId, id => accountId = id), Parts.LabelWidth));
         }
         what.Content = stack;
     }

@@ -78,8 +78,8 @@ public sealed class RuleEditorWindow : SheetWindow
 
         var error = Parts.ErrorLine();
         var body = Parts.Section(null, L.T("Maiuscole e accenti non contano. La regola vale per i movimenti dello stesso tipo della categoria."),
-            FormRow(L.T("Se la descrizione contiene"), pattern, labelWidth: 160),
-            FormRow(L.T("La categoria è"), picker, labelWidth: 160),
+            FormRow(L.T("Se la descrizione contiene"), pattern, labelWidth: Parts.LabelWidth),
+            FormRow(L.T("La categoria è"), picker, labelWidth: Parts.LabelWidth),
             error);
 
         SetBody(body,

@@ -35,7 +35,7 @@ public sealed class TileGrid : Panel
     /// <summary>
     /// Picks the largest column count up to MaxColumns that keeps cells at least MinItemWidth wide,
     /// preferring one that divides count evenly. Example: 6 items, 600 wide, spacing 12, min 176: 4
-    /// fits (141 is too narrow? (600-36)/4=141 no), 3 fits at 192 and divides 6, so 3.
+    /// columns would be (600-36)/4 = 141 wide, too narrow; 3 fit at (600-24)/3 = 192 and divide 6, so 3.
     /// </summary>
     private int Columns(int count, double width)
     {

@@ -99,10 +99,10 @@ public sealed class SubscriptionsScreen(LedgerViewModel model, MainWindow main) 
     {
         // MakeRecurring returns an error message or null. On success the message warns that
         // imported statements may bring in the same charge again.
-        var begins = Model.MakeRecurring(subscription) is { } problem ? problem
+        var message = Model.MakeRecurring(subscription) is { } problem ? problem
             : L.F("«%@» ora è un movimento ricorrente: il prossimo il %@. Se importi gli estratti conto, quel movimento arriverà anche dall'import: in quel caso elimina la ricorrenza.",
                 subscription.Name, Fmt.DateLong(subscription.NextExpected));
-        Dialogs.Message(Main, begins, L.T("Abbonamenti"));
+        Dialogs.Message(Main, message, L.T("Abbonamenti"));
     }
 }
 
@@ -313,7 +313,7 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
         noteField.TextChanged += (_, _) => note = noteField.Text;
         // With a zero balance there is nothing to settle, so the button is left out rather than
         // shown disabled.
-        var anyAmount = balance == 0 ? null : UI.Button(L.T("Saldo tutto"), () =>
+        var settle = balance == 0 ? null : UI.Button(L.T("Saldo tutto"), () =>
         {
             // A positive balance means the person owes the user, so settling is a repayment they
             // made (PaymentReceived). A negative one is the user paying them back. The amount is always
@@ -322,14 +322,14 @@ public sealed class SharedScreen(LedgerViewModel model, MainWindow main) : Scrol
             amountText = Fmt.Editable(Math.Abs(balance), 2, 2);
             Refresh();
         }, "DialogButton");
-        var registration = UI.HStack(8, anyAmount, UI.Spacer(),
+        var registration = UI.HStack(8, settle, UI.Spacer(),
             UI.Primary(L.T("Registra"), () => Record(person)));
         var form = UI.VStack(20, header,
             Parts.Section(L.T("Registra"), null,
-                UI.FormRow(L.T("Cosa"), kinds, 160),
-                UI.FormRow(L.T("Importo (€)"), amount, 160),
-                UI.FormRow(L.T("Data"), UI.Date(date, chosen => date = chosen), 160),
-                UI.FormRow(L.T("Nota"), noteField, 160),
+                UI.FormRow(L.T("Cosa"), kinds, Parts.LabelWidth),
+                UI.FormRow(L.T("Importo (€)"), amount, Parts.LabelWidth),
+                UI.FormRow(L.T("Data"), UI.Date(date, chosen => date = chosen), Parts.LabelWidth),
+                UI.FormRow(L.T("Nota"), noteField, Parts.LabelWidth),
                 entryError is null ? null : UI.Error(entryError),
                 registration));
         var history = Ledger.SharedHistory(person.Id);

@@ -59,15 +59,15 @@ public sealed class TransactionTable : DataGrid
             "  <TextBlock Text=\"{Binding AccountText}\" Foreground=\"{DynamicResource SecondaryTextBrush}\" VerticalAlignment=\"Center\" TextTrimming=\"CharacterEllipsis\" />\n" +
             "</StackPanel>"), 0.7, 96, 140);
         Columns.Add(accountColumn);
-        var at = Column("", "AttachmentCount", 52,
+        var attachmentColumn = Column("", "AttachmentCount", 52,
             "<StackPanel Orientation=\"Horizontal\" VerticalAlignment=\"Center\" Visibility=\"{Binding AttachmentVisibility}\" ToolTip=\"{Binding AttachmentTip}\">\n" +
             "  <c:SymbolIcon Symbol=\"paperclip\" FontSize=\"11\" Margin=\"0,0,3,0\" Foreground=\"{DynamicResource SecondaryTextBrush}\" />\n" +
             "  <TextBlock Text=\"{Binding AttachmentCount}\" FontSize=\"12\" Foreground=\"{DynamicResource SecondaryTextBrush}\" VerticalAlignment=\"Center\" />\n" +
             "</StackPanel>");
         // The header is replaced by an icon after creation, so the empty string passed to Column
         // is never shown.
-        at.Header = new SymbolIcon { Symbol = "paperclip", FontSize = 12 };
-        Columns.Add(at);
+        attachmentColumn.Header = new SymbolIcon { Symbol = "paperclip", FontSize = 12 };
+        Columns.Add(attachmentColumn);
         var amountColumn = Column(L.T("Importo"), "SignedAmount", 130,
             "<StackPanel Orientation=\"Horizontal\" HorizontalAlignment=\"Right\" VerticalAlignment=\"Center\" Margin=\"0,0,8,0\">\n" +
             "  <TextBlock Text=\"{Binding OriginalText}\" FontSize=\"12\" Margin=\"0,0,6,0\" Foreground=\"{DynamicResource SecondaryTextBrush}\" VerticalAlignment=\"Center\" />\n" +

@@ -10,7 +10,7 @@ using LanraVia.ViewModels;
 
 namespace LanraVia.Views.Screens;
 
-// Lav — promemoria dello stipendio e periodi di disoccupazione.
+// Lavoro — promemoria dello stipendio e periodi di disoccupazione.
 public sealed class WorkScreen(LedgerViewModel model, MainWindow main) : ScrollingScreen(model, main)
 {
     protected override UIElement Build() => Parts.Page(

@@ -63,7 +63,7 @@ public partial class App : Application
         Infrastructure.TitleBar.Register();
 
         // Started before the profiles, whose model notifies the alerts found at launch.
-        Notifier.Shared.Start(SettingsStore.Shared.GetBool("showsMenuBarExtra") ?? true);
+        Notifier.Shared.Start(SettingsStore.Shared.GetBool(SettingsStore.ShowsTrayIcon) ?? true);
         // Must be set before the tray handlers and ShowMainWindow, which dereference Profiles.
         Profiles = MakeProfiles(e.Args);
         Notifier.Shared.OpenRequested += ShowMainWindow;

@@ -27,7 +27,7 @@ public static class AppLanguages
     };
 
     /// <summary>The language kept for this account, or <see cref="AppLanguage.System"/> while nothing is saved.</summary>
-    public static AppLanguage Saved => SettingsStore.Shared.GetString("language") switch
+    public static AppLanguage Saved => SettingsStore.Shared.GetString(SettingsStore.Language) switch
     {
         "it" => AppLanguage.Italian,
         "en" => AppLanguage.English,
@@ -35,7 +35,7 @@ public static class AppLanguages
     };
 
     /// <summary>Save the choice for the next start; <see cref="AppLanguage.System"/> forgets the override.</summary>
-    public static void Save(this AppLanguage language) => SettingsStore.Shared.Set("language", language switch
+    public static void Save(this AppLanguage language) => SettingsStore.Shared.Set(SettingsStore.Language, language switch
     {
         AppLanguage.Italian => "it",
         AppLanguage.English => "en",

@@ -44,7 +44,7 @@ public static class Theme
     /// <summary>
     /// A stored value that matches no key yields System.
     /// </summary>
-    public static AppTheme Saved => All.FirstOrDefault(theme => Key(theme) == SettingsStore.Shared.GetString("theme"), AppTheme.System);
+    public static AppTheme Saved => All.FirstOrDefault(theme => Key(theme) == SettingsStore.Shared.GetString(SettingsStore.Theme), AppTheme.System);
     public static bool IsDark { get; private set; }
     public static event EventHandler? Changed;
     /// <summary>
@@ -70,7 +70,7 @@ public static class Theme
     public static void Choose(AppTheme theme)
     {
         // Saved before painting so the stored choice holds even if painting throws.
-        SettingsStore.Shared.Set("theme", Key(theme));
+        SettingsStore.Shared.Set(SettingsStore.Theme, Key(theme));
         Apply(theme);
     }
 

@@ -9,7 +9,7 @@ public static class WindowPlacement
 {
     public static void Restore(Window window)
     {
-        if (Settings.Shared.GetObject("windowPlacement") is not { } node) return;
+        if (Settings.Shared.GetObject(Settings.WindowPlacement) is not { } node) return;
         // A missing field or a zero or negative size leaves the window at its default placement.
         if ((double?)node["left"] is not { } left || (double?)node["top"] is not { } top
             || (double?)node["width"] is not { } width || width <= 0
@@ -46,7 +46,7 @@ public static class WindowPlacement
             ? new Rect(window.Left, window.Top, window.Width, window.Height)
             : window.RestoreBounds;
         if (bounds.IsEmpty) return;
-        Settings.Shared.Set("windowPlacement", new JsonObject
+        Settings.Shared.Set(Settings.WindowPlacement, new JsonObject
         {
             ["left"] = bounds.Left,
             ["top"] = bounds.Top,

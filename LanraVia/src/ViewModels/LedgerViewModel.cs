@@ -706,7 +706,7 @@ public sealed partial class LedgerViewModel : ObservableObject
         set
         {
             this.salaryReminder = value;
-            this.settings.Set("salaryReminder", value.ToJson());
+            this.settings.Set(SettingsStore.SalaryReminderKey, value.ToJson());
             this.UpdateSalaryNotification();
             this.Refresh();
         }
@@ -714,9 +714,9 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     private void LoadSalaryReminder()
     {
-        var saved = this.settings.GetObject("salaryReminder");
+        var saved = this.settings.GetObject(SettingsStore.SalaryReminderKey);
         if (saved is not null) this.salaryReminder = SalaryReminder.FromJson(saved);
-        this.salaryPostponedDay = Cal.FromIso(this.settings.GetString("salaryReminderDismissedDay"));
+        this.salaryPostponedDay = Cal.FromIso(this.settings.GetString(SettingsStore.SalaryReminderDismissedDay));
     }
 
     public bool IsSalaryDue
@@ -736,7 +736,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     public void PostponeSalaryReminder()
     {
         this.salaryPostponedDay = Cal.StartOfDay(this.now());
-        this.settings.Set("salaryReminderDismissedDay", Cal.ToIso(this.salaryPostponedDay.Value));
+        this.settings.Set(SettingsStore.SalaryReminderDismissedDay, Cal.ToIso(this.salaryPostponedDay.Value));
         this.Refresh();
     }
 
@@ -892,7 +892,7 @@ public sealed partial class LedgerViewModel : ObservableObject
 
     private void LoadBackupFolder()
     {
-        this.CustomBackupFolder = this.settings.GetString("backupFolder");
+        this.CustomBackupFolder = this.settings.GetString(SettingsStore.BackupFolder);
         this.RefreshBackups();
     }
 
@@ -915,7 +915,7 @@ public sealed partial class LedgerViewModel : ObservableObject
             this.NotifyViews();
             return;
         }
-        this.settings.Set("backupFolder", path);
+        this.settings.Set(SettingsStore.BackupFolder, path);
         this.CustomBackupFolder = path;
         // The first copy goes into the new folder at once instead of waiting a day.
         this.BackupNow();
@@ -924,7 +924,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     /// <summary>Back to <see cref="BackupStore.DefaultFolder"/>.</summary>
     public void UseDefaultBackupFolder()
     {
-        this.settings.Remove("backupFolder");
+        this.settings.Remove(SettingsStore.BackupFolder);
         this.CustomBackupFolder = null;
         this.RefreshBackups();
     }
@@ -1113,7 +1113,7 @@ public sealed partial class LedgerViewModel : ObservableObject
         set
         {
             this.alertSettings = value;
-            this.settings.Set("alertSettings", value.ToJson());
+            this.settings.Set(SettingsStore.AlertSettingsKey, value.ToJson());
             this.Refresh();
         }
     }
@@ -1125,16 +1125,16 @@ public sealed partial class LedgerViewModel : ObservableObject
         set
         {
             this.alertNotifications = value;
-            this.settings.Set("alertNotifications", value);
+            this.settings.Set(SettingsStore.AlertNotifications, value);
             this.Refresh();
         }
     }
 
     private void LoadAlertSettings()
     {
-        var saved = this.settings.GetObject("alertSettings");
+        var saved = this.settings.GetObject(SettingsStore.AlertSettingsKey);
         if (saved is not null) this.alertSettings = AlertSettings.FromJson(saved);
-        this.alertNotifications = this.settings.GetBool("alertNotifications") ?? false;
+        this.alertNotifications = this.settings.GetBool(SettingsStore.AlertNotifications) ?? false;
     }
 
     /// <summary>The alerts worth showing now.</summary>
@@ -1150,7 +1150,7 @@ public sealed partial class LedgerViewModel : ObservableObject
     private void NotifyNewAlerts()
     {
         if (!this.alertNotifications || this.store is null || this.Profile is not null) return;
-        var notified = this.settings.GetStrings("notifiedAlerts");
+        var notified = this.settings.GetStrings(SettingsStore.NotifiedAlerts);
         var known = notified.ToHashSet(StringComparer.Ordinal);
 
         // Each alert id is notified once, across launches, since the ids are stored in the
@@ -1162,7 +1162,7 @@ public sealed partial class LedgerViewModel : ObservableObject
         var all = notified.Concat(fresh.Select(alert => alert.Id)).ToList();
         // Only the last 500 ids are remembered; an older alert dropped from the list could be
         // notified again if it is still produced.
-        this.settings.Set("notifiedAlerts", all.Skip(Math.Max(0, all.Count - 500)));
+        this.settings.Set(SettingsStore.NotifiedAlerts, all.Skip(Math.Max(0, all.Count - 500)));
     }
 
     // ---- who you share with ----

@@ -63,7 +63,7 @@ public sealed partial class ProfilesController : ObservableObject
         var controller = new ProfilesController(LedgerViewModel.Live(), store);
         // A saved identifier that no longer parses, is gone from the list or is beyond the allowed
         // count leaves the usual archive open.
-        if (Guid.TryParse(controller.settings.GetString("currentProfile"), out var id) &&
+        if (Guid.TryParse(controller.settings.GetString(SettingsStore.CurrentProfile), out var id) &&
             controller.List.IsUsable(id, controller.AllowedProfiles))
             controller.Open(id);
         return controller;
@@ -152,7 +152,7 @@ public sealed partial class ProfilesController : ObservableObject
         replacement.SidebarSelection = screen;
         Model = replacement;
 
-        settings.Set("currentProfile", profile?.Id.ToString());
+        settings.Set(SettingsStore.CurrentProfile, profile?.Id.ToString());
         // An empty name tells bindings that every property changed, since Current, CurrentName and
         // the limits all follow from Model.
         OnPropertyChanged(string.Empty);

@@ -151,7 +151,7 @@ public sealed class SettingsWindow : Window
         // The chosen tab is saved before the window exists so that a newly built window reads it
         // back through Saved in the constructor.
         if (tab is { } chosen)
-            SettingsStore.Shared.Set("settingsTab", Key(chosen));
+            SettingsStore.Shared.Set(SettingsStore.SettingsTab, Key(chosen));
 
         if (shared is null)
         {
@@ -193,7 +193,7 @@ public sealed class SettingsWindow : Window
     };
 
     private static SettingsTab Saved => Enum.GetValues<SettingsTab>()
-        .FirstOrDefault(tab => Key(tab) == SettingsStore.Shared.GetString("settingsTab"), SettingsTab.General);
+        .FirstOrDefault(tab => Key(tab) == SettingsStore.Shared.GetString(SettingsStore.SettingsTab), SettingsTab.General);
 
     private static string PageTitle(SettingsTab tab) => tab switch
     {
@@ -227,7 +227,7 @@ public sealed class SettingsWindow : Window
     private IReadOnlyList<BackupInfo> Backups => model.Backups;
     private string? BackupFolder => model.BackupFolder;
 
-    private static void SaveTab(SettingsTab tab) => SettingsStore.Shared.Set("settingsTab", Key(tab));
+    private static void SaveTab(SettingsTab tab) => SettingsStore.Shared.Set(SettingsStore.SettingsTab, Key(tab));
 
     /// <summary>
     /// The whole page is rebuilt on every change; focus and scroll position are captured first and
@@ -528,7 +528,7 @@ public sealed class SettingsWindow : Window
     {
         var trayIcon = Switch(L.T("Icona nell'area di notifica"), Notifier.Shared.ShowsIcon, value =>
         {
-            SettingsStore.Shared.Set("showsMenuBarExtra", value);
+            SettingsStore.Shared.Set(SettingsStore.ShowsTrayIcon, value);
             Notifier.Shared.ShowsIcon = value;
         });
         var saved = AppLanguages.Saved;

@@ -18,12 +18,12 @@ public sealed class ChartsScreen : ScrollingScreen {
     /// Unknown or missing stored values fall back to Both.
     /// </summary>
     private static CategoryChartStyle ChosenStyle {
-        get => SettingsStore.Shared.GetString("categoryChartStyle") switch {
+        get => SettingsStore.Shared.GetString(SettingsStore.CategoryChartStyle) switch {
             "bars" => CategoryChartStyle.Bars,
             "pie" => CategoryChartStyle.Pie,
             _ => CategoryChartStyle.Both
         };
-        set => SettingsStore.Shared.Set("categoryChartStyle", value switch {
+        set => SettingsStore.Shared.Set(SettingsStore.CategoryChartStyle, value switch {
             CategoryChartStyle.Bars => "bars", CategoryChartStyle.Pie => "pie", _ => "both"
         });
     }

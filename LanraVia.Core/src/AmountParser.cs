@@ -26,19 +26,19 @@ public static class AmountParser
         var fraction = "";
         var integer = s;
         // Only the last separator decides whether it is the decimal or the thousands mark.
-        var dot = s.LastIndexOfAny(new[] { ',', '.' });
-        if (dot >= 0)
+        var lastSeparator = s.LastIndexOfAny(new[] { ',', '.' });
+        if (lastSeparator >= 0)
         {
-            var numDigits = s.Length - dot - 1;
+            var numDigits = s.Length - lastSeparator - 1;
             // "1.234,56" splits into fraction "56" and integer "1.234". A separator at the end, or
             // four digits after it, gives null.
             if (numDigits == 1 || numDigits == 2)
             {
                 // Exactly one or two digits after: Cents.
-                fraction = s[(dot + 1)..];
-                integer = s[..dot];
+                fraction = s[(lastSeparator + 1)..];
+                integer = s[..lastSeparator];
                 // A decimal separator may occur only once, so "1,234,56" gives null.
-                if (integer.Contains(s[dot]))
+                if (integer.Contains(s[lastSeparator]))
                 {
                     return null;
                 }

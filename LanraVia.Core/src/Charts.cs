@@ -101,14 +101,14 @@ public static class PieHitTest
         // This folds any angle, negative or beyond a full turn, into 0..τ and scales it onto the
         // sum of the values. For example, with an angle of −π/2 and values [1,1,2], it lands at 3
         // of 4.
-        var normal = ((angle % turn) + turn) % turn / turn * total;
+        var position = ((angle % turn) + turn) % turn / turn * total;
         for (var index = 0; index < values.Count; index++)
         {
             // Subtracting values in order walks the slices around. Continuing the example, 3
             // becomes 2, then 1, then −1, so the angle falls in slice 2.
-            normal -= values[index];
+            position -= values[index];
             // A point exactly on a boundary belongs to the next slice.
-            if (normal < 0)
+            if (position < 0)
                 return index;
         }
         // Alla fine del giro resta quel che non ha coperto le fette per l'arrotondamento.

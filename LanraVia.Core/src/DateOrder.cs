@@ -3,7 +3,7 @@ namespace LanraVia.Core;
 /// <summary>How a file writes day, month and year in its date values.</summary>
 public enum DateOrder
 {
-    /// <summary>15/06/26 — day first, the way Morocco writes dates.</summary>
+    /// <summary>15/06/26 — day first, the way Italy writes dates.</summary>
     DayMonthYear,
 
     /// <summary>2026-06-15 — the format LanraVia writes itself.</summary>

@@ -133,43 +133,43 @@ public sealed class LedgerStore
             throw new FormatException("Il file dei movimenti non è JSON valido", e);
         }
         if (root.ValueKind != JsonValueKind.Object) throw new FormatException("Il file dei movimenti non è un oggetto JSON");
-        var root_ = JsonObject.Create(root)!;
+        var sections = JsonObject.Create(root)!;
 
         // A missing or non-integer version counts as a damaged file, not as an old one.
-        var version = (int?)J.GetInt(root_, "version") ?? throw new FormatException("Manca «version»");
+        var version = J.GetInt(sections, "version") ?? throw new FormatException("Manca «version»");
         // A version above FormatVersion is rejected, while any lower version is read with the same
         // rules.
         if (version > FormatVersion) throw CoreException.Of(ErrorCode.NewerFormat, version);
         // Only "transactions" is required; every other section may be missing.
-        if (root_["transactions"] is not JsonArray) throw new FormatException("Manca «transactions»");
+        if (sections["transactions"] is not JsonArray) throw new FormatException("Manca «transactions»");
 
         var budgets = new Dictionary<string, decimal>();
         // Budgets whose value is not a string, or that Dec.Parse rejects, are skipped without an
         // error.
-        if (root_["budgets"] is JsonObject budgetsJson)
+        if (sections["budgets"] is JsonObject budgetsJson)
         {
             foreach (var (key, node) in budgetsJson)
                 if (node is JsonValue value && value.TryGetValue(out string? text) && Dec.Parse(text!) is { } amount) budgets[key] = amount;
         }
 
-        // The transactions are read from the JsonElement, and the other sections from the node
-        // copy root_.
+        // The transactions are read from the JsonElement, and the other sections from its node
+        // copy.
         return new Ledger(
             transactions: ReadTransactions(root.GetProperty("transactions")),
-            customCategories: J.GetList(root_, "customCategories", TransactionCategory.FromJson),
+            customCategories: J.GetList(sections, "customCategories", TransactionCategory.FromJson),
             budgets: budgets,
-            accounts: J.GetList(root_, "accounts", Account.FromJson),
-            recurringRules: J.GetList(root_, "recurringRules", RecurringRule.FromJson),
-            categoryRules: J.GetList(root_, "categoryRules", CategoryRule.FromJson),
-            unemploymentPeriods: J.GetList(root_, "unemploymentPeriods", UnemploymentPeriod.FromJson),
-            savedSearches: J.GetList(root_, "savedSearches", SavedSearch.FromJson),
-            savingsGoals: J.GetList(root_, "savingsGoals", SavingsGoal.FromJson),
-            loans: J.GetList(root_, "loans", Loan.FromJson),
-            assets: J.GetList(root_, "assets", Asset.FromJson),
-            ignoredSubscriptions: J.GetStrings(root_, "ignoredSubscriptions"),
-            dismissedAlerts: J.GetStrings(root_, "dismissedAlerts"),
-            people: J.GetList(root_, "people", Person.FromJson),
-            sharedEntries: J.GetList(root_, "sharedEntries", SharedEntry.FromJson));
+            accounts: J.GetList(sections, "accounts", Account.FromJson),
+            recurringRules: J.GetList(sections, "recurringRules", RecurringRule.FromJson),
+            categoryRules: J.GetList(sections, "categoryRules", CategoryRule.FromJson),
+            unemploymentPeriods: J.GetList(sections, "unemploymentPeriods", UnemploymentPeriod.FromJson),
+            savedSearches: J.GetList(sections, "savedSearches", SavedSearch.FromJson),
+            savingsGoals: J.GetList(sections, "savingsGoals", SavingsGoal.FromJson),
+            loans: J.GetList(sections, "loans", Loan.FromJson),
+            assets: J.GetList(sections, "assets", Asset.FromJson),
+            ignoredSubscriptions: J.GetStrings(sections, "ignoredSubscriptions"),
+            dismissedAlerts: J.GetStrings(sections, "dismissedAlerts"),
+            people: J.GetList(sections, "people", Person.FromJson),
+            sharedEntries: J.GetList(sections, "sharedEntries", SharedEntry.FromJson));
     }
 
     private static List<Transaction> ReadTransactions(JsonElement array)

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 
-/// <summary>One piano di ammortamento: una riga di mutuo/prestito.</summary>
+/// <summary>Una riga del piano di ammortamento di un prestito o mutuo.</summary>
 public sealed record LoanPayment(int Number, DateTime Date, decimal Amount, decimal Interest, decimal Principal, decimal Remaining);
 
 /// <summary>Un prestito o mutuo.</summary>
@@ -17,7 +17,7 @@ public sealed record Loan
     public decimal AnnualRate { get; init; }
     public int Months { get; init; }
     public DateTime FirstPayment { get; init; }
-    public string AccountId { get; init; } = "principale";
+    public string AccountId { get; init; } = Account.MainId;
     public string CategoryId { get; init; } = "casa";
     public Guid? RecurringRuleId { get; init; }
 
@@ -98,7 +98,7 @@ public sealed record Loan
         AnnualRate = J.ReqAmount(json, "annualRate"),
         Months = J.GetInt(json, "months") ?? 0,
         FirstPayment = J.ReqDate(json, "firstPayment"),
-        AccountId = J.GetStr(json, "accountID") ?? "principale",
+        AccountId = J.GetStr(json, "accountID") ?? Account.MainId,
         CategoryId = J.GetStr(json, "categoryID") ?? "casa",
         RecurringRuleId = J.GetId(json, "recurringRuleID"),
     };

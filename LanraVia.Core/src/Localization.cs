@@ -284,7 +284,7 @@ public static class Fmt
             return scaled.ToString(digits, L.Culture) + suffix;
         }
         if (abs >= 1_000_000) return Scaled(1_000_000, L.Language == "it" ? " Mln" : "M");
-        if (abs >= 1_000) return Scaled(1_000, L.Language == "it" ? "K" : "K");
+        if (abs >= 1_000) return Scaled(1_000, "K");
         return value.ToString("0", L.Culture);
     }
 

@@ -13,7 +13,7 @@ public sealed record RecurringRule
     public TransactionKind Kind { get; init; }
     public decimal Amount { get; init; }
     public string CategoryId { get; init; } = "";
-    public string AccountId { get; init; } = "principale";
+    public string AccountId { get; init; } = Account.MainId;
     public string Note { get; init; } = "";
     /// <summary>Only for a transfer: the destination account of the movement that is generated.</summary>
     public string? TransferToAccountId { get; init; }
@@ -113,7 +113,7 @@ public sealed record RecurringRule
         Kind = TransactionKinds.Parse(J.ReqStr(json, "kind")),
         Amount = J.ReqAmount(json, "amount"),
         CategoryId = J.ReqStr(json, "category"),
-        AccountId = J.GetStr(json, "account") ?? "principale",
+        AccountId = J.GetStr(json, "account") ?? Account.MainId,
         Note = J.GetStr(json, "note") ?? "",
         TransferToAccountId = J.GetStr(json, "transferTo"),
         Frequency = Frequencies.Parse(J.ReqStr(json, "frequency")),

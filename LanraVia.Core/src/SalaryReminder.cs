@@ -10,7 +10,7 @@ namespace LanraVia.Core;
 /// <remarks>
 /// The domain only answers "is it due?" and "when would the next
 /// notification be?"; scheduling the actual notification is a platform
-/// concern (see <c>INotificationScheduling</c>).
+/// concern (the app schedules it through its tray notifier).
 /// </remarks>
 public sealed record SalaryReminder {
     public bool IsEnabled { get; init; }
@@ -77,7 +77,7 @@ public sealed record SalaryReminder {
         ("hour", J.Int(Hour)));
 
     /// <summary>
-    /// Missing keys fall back to the same defaults as the constructor, so a log written before
+    /// Missing keys fall back to the same defaults as the constructor, so settings written before
     /// these fields existed loads with the reminder off on day 27 at 9.
     /// </summary>
     public static SalaryReminder FromJson(JsonObject json) => new(

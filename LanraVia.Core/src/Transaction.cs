@@ -18,7 +18,7 @@ public sealed record Transaction
         Note = "";
         Attachments = [];
         // This matches the fallback FromJson and Read use when the "account" key is missing.
-        AccountId = "principale";
+        AccountId = Account.MainId;
         Shares = [];
     }
 
@@ -117,7 +117,7 @@ public sealed record Transaction
             CategoryId = J.ReqStr(json, "category"),
             Note = J.GetStr(json, "note") ?? "",
             Attachments = J.GetList(json, "attachments", Attachment.FromJson),
-            AccountId = J.GetStr(json, "account") ?? "principale",
+            AccountId = J.GetStr(json, "account") ?? Account.MainId,
             RecurringRuleId = J.GetId(json, "recurring"),
             TransferToAccountId = J.GetStr(json, "transferTo"),
             Shares = J.GetList(json, "shares", PersonShare.FromJson),
@@ -192,7 +192,7 @@ public sealed record Transaction
         // Optional fields fall back the same way FromJson does: an empty note, the "principale"
         // account, and null for the rest, while a recurring id that is not a Guid becomes null
         // without rejecting the entry.
-        var readTransaction = new Transaction
+        return new Transaction
         {
             Id = transactionId,
             Kind = transactionKind,
@@ -201,14 +201,13 @@ public sealed record Transaction
             CategoryId = categoryId,
             Note = Text(note) ?? "",
             Attachments = [],
-            AccountId = Text(account) ?? "principale",
+            AccountId = Text(account) ?? Account.MainId,
             RecurringRuleId = Text(recurring) is { } recurringText && Guid.TryParse(recurringText, out Guid recurringId) ? recurringId : null,
             TransferToAccountId = Text(transferTo),
             Shares = [],
             Currency = Text(currency),
             OriginalAmount = Dec.Parse(Text(originalAmount))
         };
-        return readTransaction;
 
         // String values only; any other kind of value reads as absent.
         static string? Text(JsonElement element) =>

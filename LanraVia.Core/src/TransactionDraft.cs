@@ -10,7 +10,7 @@ public sealed record TransactionDraft
     public TransactionDraft(System.DateTime date,
                             string categoryId,
                             TransactionKind kind = TransactionKind.Expense,
-                            string accountId = "principale")
+                            string accountId = Account.MainId)
     {
         // A fresh id is issued for new drafts; IsNew lets callers insert rather than update.
         this.id = System.Guid.NewGuid();
@@ -106,7 +106,7 @@ public sealed record TransactionDraft
             Kind = this.IsTransfer ? TransactionKind.Expense : this.Kind,
             Amount = amount,
             Date = Cal.Midday(this.Date),
-            CategoryId = this.IsTransfer ? "giroconto" : this.CategoryId,
+            CategoryId = this.IsTransfer ? TransactionCategory.TransferId : this.CategoryId,
             Note = this.Note.Trim(),
             Attachments = this.Attachments,
             AccountId = this.AccountId,

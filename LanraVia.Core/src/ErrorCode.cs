@@ -3,21 +3,21 @@ using System.Runtime.CompilerServices;
 namespace LanraVia.Core;
 
 /// <summary>
-/// Blocks any write before it is recorded in the log. <see cref="CoreException.Describe"/>
+/// Blocks any write before it is recorded in the ledger. <see cref="CoreException.Describe"/>
 /// turns a code into a message. The codes are the contract between Core
 /// and each UI: the front-end tests match on <see cref="CoreException.Code"/>,
 /// never on the text.
 /// </summary>
 public enum ErrorCode {
-    /// <summary>Amount zero or negative: it doesn't enter the log.</summary>
+    /// <summary>Amount zero or negative: it doesn't enter the ledger.</summary>
     AmountNotPositive,
     /// <summary>Category missing from the palette.</summary>
     UnknownCategory,
     /// <summary>Category of the wrong kind for the record.</summary>
     CategoryKindMismatch,
-    /// <summary>A transaction with the same id is already in the log.</summary>
+    /// <summary>A transaction with the same id is already in the ledger.</summary>
     DuplicateId,
-    /// <summary>Nothing with that id in the log.</summary>
+    /// <summary>Nothing with that id in the ledger.</summary>
     NotFound,
     /// <summary>The budget goes on expense categories only.</summary>
     BudgetOnlyForExpenses,
@@ -79,7 +79,7 @@ public enum ErrorCode {
     /// InvalidLoan is raised for loan terms; a zero rate is accepted there, as its message states.
     /// </summary>
     NegativeValue,
-    /// <summary>A log from a newer build than this one.</summary>
+    /// <summary>A data file from a newer version than this one.</summary>
     NewerFormat,
     AttachmentNotAFile,
     /// <summary>

@@ -48,7 +48,7 @@ public sealed record SalaryReminder {
 
         var monthStart = Cal.StartOfMonth(now);
         // Candidate months: the current one first, then the following
-        // ones (13 covers the log's depth at ~12 months).
+        // ones: 13 in all, a year ahead.
         for (int offset = 0; offset <= 12; offset++) {
             var month = monthStart.AddMonths(offset);
             // Day is clamped to 28 or lower, so this constructor cannot throw for any month,

@@ -32,14 +32,14 @@ public partial class App : Application
         // Set in the static constructor so it runs before any App instance exists, and thus before
         // any window is created.
         AppContext.SetSwitch("Switch.System.Windows.Appearance.DisableFluentThemeWindowBackdrop", true);
-        Infrastructure.Theme.UseAppFont();
+        Theme.UseAppFont();
     }
 
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
 
-        Infrastructure.AppLanguages.ApplySaved(PreviewLanguage(e.Args));
+        AppLanguages.ApplySaved(PreviewLanguage(e.Args));
 
         if (!IsPreview(e.Args))
         {
@@ -58,9 +58,9 @@ public partial class App : Application
         DispatcherUnhandledException += OnUnhandledException;
 
         var theme = PreviewTheme(e.Args);
-        Infrastructure.Theme.Apply(theme ?? Infrastructure.Theme.Saved);
+        Theme.Apply(theme ?? Theme.Saved);
         Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/LanraVia;component/Styles.xaml", UriKind.Relative) });
-        Infrastructure.TitleBar.Register();
+        TitleBar.Register();
 
         // Started before the profiles, whose model notifies the alerts found at launch.
         Notifier.Shared.Start(SettingsStore.Shared.GetBool(SettingsStore.ShowsTrayIcon) ?? true);

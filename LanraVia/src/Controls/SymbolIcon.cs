@@ -51,7 +51,7 @@ public class IconBadge : Border
             static (item, _) => ((IconBadge)item).Update()));
     public static readonly DependencyProperty TintProperty =
         DependencyProperty.Register(nameof(Tint), typeof(Color), typeof(IconBadge), new(
-            Infrastructure.Tints.Blue,
+            Tints.Blue,
             static (item, _) => ((IconBadge)item).Update()));
     public static readonly DependencyProperty SizeProperty =
         DependencyProperty.Register(nameof(Size), typeof(double), typeof(IconBadge), new(

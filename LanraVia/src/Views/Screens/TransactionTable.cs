@@ -203,8 +203,8 @@ public sealed class TransactionTable : DataGrid
 internal sealed record RowBrushes(Brush Transfer, Brush Income, Brush Expense, Brush Text)
 {
     public static RowBrushes Current() => new(
-        Infrastructure.Theme.Brush("TransferBrush"), Infrastructure.Theme.Brush("IncomeBrush"),
-        Infrastructure.Theme.Brush("ExpenseBrush"), Infrastructure.Theme.Brush("TextBrush"));
+        Theme.Brush("TransferBrush"), Theme.Brush("IncomeBrush"),
+        Theme.Brush("ExpenseBrush"), Theme.Brush("TextBrush"));
 
     /// <summary>
     /// Any kind other than Income gets the expense brush.
